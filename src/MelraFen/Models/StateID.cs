@@ -1,0 +1,9 @@
+namespace MelraFen.Models
+{
+    public class StateID
+    {
+        public string StateCode { get; set; }
+        public string StateId { get; set; }
+        public int Order { get; set; }
+    }
+}
