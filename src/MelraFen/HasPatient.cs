@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Text;
 using System.Diagnostics;
 using Common;
-using Common.ExtensionMethods;
 
 namespace MelraFen
 {

@@ -1,0 +1,145 @@
+/*
+ * Base of every clinical record type: reads the record's tags, and records each record's outcome.
+ * export(bool...) leaves one Sys_ExportLog row with the record's XML, its message, Error or
+ * Success, its HAS code, HHSOS_ID and uuid, writes the message to the agency's SOS log and, with
+ * sClinicalXML = Y, keeps the XML in the clinical folder's XML\. export(string) appends a
+ * fixed-width line to the record type's data file in the clinical folder, for HAS to import.
+ */
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Text;
+using System.Xml;
+using Common;
+
+namespace MelraFen
+{
+    public abstract class HASExportable : Exportable
+    {
+        public ZENVORIASystem zenvoriaSystem;
+        public XmlDocument doc = new XmlDocument();
+        public XmlDocument exportDoc = new XmlDocument();
+        public string strMessage = string.Empty;
+        public string strHASCodeName = string.Empty;
+        public bool dataFileFlag;
+        public bool bErrorFound;
+        protected StringBuilder sql = new StringBuilder();
+        protected SqlCommand command;
+        protected SqlDataReader rdr;
+        private Utilities log = new Utilities();
+
+        public string errorMessage
+        {
+            get { return strMessage; }
+            set { strMessage = value; }
+        }
+
+        public string uuid
+        {
+            get { return doc.DocumentElement == null ? string.Empty : doc.DocumentElement.GetAttribute("uuid"); }
+        }
+
+        public bool systemXmlFlag
+        {
+            get { return zenvoriaSystem.getSystemValue("sClinicalXML") == "Y"; }
+        }
+
+        public abstract void parseXml(string xml, ZENVORIASystem zenvoriaSys);
+        public abstract void validate();
+        public abstract bool export();
+
+        /// <summary>
+        /// The trimmed text of the index-th element with this tag under node (a document or an
+        /// element), or an empty string when there is none.
+        /// </summary>
+        public string getTextForTag(XmlNode node, string tag, int index = 0)
+        {
+            XmlNodeList nod = tagList(node, tag);
+            return nod.Count > index ? nod[index].InnerText.Trim() : string.Empty;
+        }
+
+        /// <summary>
+        /// A missing or empty tag gives 0; text that is not a number throws.
+        /// </summary>
+        public int getIntForTag(XmlNode node, string tag, int index = 0)
+        {
+            string text = getTextForTag(node, tag, index);
+            return string.IsNullOrEmpty(text) ? 0 : Convert.ToInt32(text);
+        }
+
+        /// <summary>
+        /// format is a Utility.dateFormat value; a missing or invalid date gives DateTime.MinValue.
+        /// </summary>
+        public DateTime getDateForTag(XmlNode node, string tag, int format, int index = 0)
+        {
+            return Utility.convertDate(getTextForTag(node, tag, index), format);
+        }
+
+        /// <summary>
+        /// value cut or padded on the right to exactly width characters.
+        /// </summary>
+        public string validateLength(string value, int width, char padChar)
+        {
+            return Utility.padLength(value ?? string.Empty, width, padChar);
+        }
+
+        public bool export(bool bError)
+        {
+            return export(bError, false, dataFileFlag);
+        }
+
+        public bool export(bool bError, bool bKeepXml)
+        {
+            return export(bError, bKeepXml, dataFileFlag);
+        }
+
+        /// <summary>
+        /// Records the outcome: the Sys_ExportLog row, the SOS log line and, when bKeepXml and
+        /// sClinicalXML = Y, the XML in the clinical folder's XML\. bDataFile tells whether the
+        /// record also leaves a data file line.
+        /// </summary>
+        public bool export(bool bError, bool bKeepXml, bool bDataFile)
+        {
+            bErrorFound = bError;
+            dataFileFlag = bDataFile;
+            XmlDocument outcome = exportDoc.DocumentElement != null ? exportDoc : doc;
+            Utility.updateExportLog(zenvoriaSystem.sqlDbConnection, outcome, strMessage, bError ? "Error" : "Success",
+                strHASCodeName, getTextForTag(doc, "HHSOS_ID"), uuid);
+            if (bKeepXml && systemXmlFlag)
+            {
+                log.logXML(outcome, zenvoriaSystem.getSystemValue("sClinicalFolder"), uuid);
+            }
+            logMessage(bError);
+            return !bError;
+        }
+
+        /// <summary>
+        /// Appends one fixed-width line to this record type's data file in the clinical folder.
+        /// </summary>
+        public bool export(string line)
+        {
+            dataFileFlag = true;
+            string folder = zenvoriaSystem.getSystemValue("sClinicalFolder");
+            log.createDir(folder);
+            File.AppendAllText(folder + GetType().Name + ".txt", line + Environment.NewLine);
+            return true;
+        }
+
+        public void logMessage()
+        {
+            logMessage(bErrorFound);
+        }
+
+        public void logMessage(bool bError)
+        {
+            log.Add(zenvoriaSystem.getSystemValue("sClinicalFolder"),
+                string.Format("{0} {1} {2} {3}: {4}", GetType().Name, bError ? "Error" : "Success", uuid, strHASCodeName, strMessage));
+        }
+
+        private static XmlNodeList tagList(XmlNode node, string tag)
+        {
+            XmlDocument root = node as XmlDocument;
+            return root != null ? root.GetElementsByTagName(tag) : ((XmlElement)node).GetElementsByTagName(tag);
+        }
+    }
+}
