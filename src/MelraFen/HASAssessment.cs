@@ -116,7 +116,7 @@ namespace MelraFen
             }
             else
             {
-                this.export();
+                this.export(exportString);
             }
             return true;
         }

@@ -68,11 +68,12 @@ namespace MelraFen
         }
 
         /// <summary>
-        /// format is a Utility.dateFormat value; a missing or invalid date gives DateTime.MinValue.
+        /// format is a Utility.dateFormat value; a missing or unreadable date gives DateTime.MinValue.
         /// </summary>
         public DateTime getDateForTag(XmlNode node, string tag, int format, int index = 0)
         {
-            return Utility.convertDate(getTextForTag(node, tag, index), format);
+            string text = getTextForTag(node, tag, index);
+            return string.IsNullOrEmpty(text) ? DateTime.MinValue : Utility.convertDate(text, format);
         }
 
         /// <summary>

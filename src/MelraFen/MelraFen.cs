@@ -20,6 +20,7 @@ namespace MelraFen
         private int iAgencyCount;
         public Thread[] connectorThreads;
         public Connector[] connect;
+        private ArchiveMaintance maintenance;
         private System.ComponentModel.IContainer components;
 
         public MelraFen()
@@ -106,6 +107,14 @@ namespace MelraFen
                     Thread.Sleep(250);
                 }
                 EventLogging.writeEventLog("Agencies polling: " + iAgencyCount.ToString(), 'I');
+
+                //start the daily maintenance
+                if (!Int32.TryParse(regVal.readReg("DeVeroXMLRetainDays"), out intervalValue))
+                {
+                    intervalValue = 30;
+                }
+                maintenance = new ArchiveMaintance { agencyList = agencyList, iDayToRetainXML = intervalValue, bShouldRun = true };
+                new Thread(maintenance.StartTimer).Start();
             }
             catch (Exception ex)
             {
@@ -195,7 +204,7 @@ namespace MelraFen
         {
             System.Threading.Thread.CurrentThread.IsBackground = true;
             this.log = new Utilities() { regPath = this.regPath };
-            HHWebToHAS hhwebToHAS = new HHWebToHAS(this.regPath) { threadClass = this };
+            HHWebToHAS hhwebToHAS = new HHWebToHAS(this.regPath) { threadClass = this, dbLogInterval = this.dbLogInterval };
             this.bShouldRun = hhwebToHAS.SetupDataBase();
             Common.EventLogging.writeEventLog("Polling: " + this.zenvoriaSystem.dbName, 'I', "");
             if (this.bShouldRun)
@@ -247,7 +256,7 @@ namespace MelraFen
                 {
                     dbLoc = item.dbName;
                     HBSDB.SQLConnect(ref con, item.dbConnect, item.dbName);
-                    using (SqlCommand cmd = new SqlCommand(@"delete Sys_ExportLog where Export_Date < getDate() - @deleteDaysB4Date", item.sqlDbConnection))
+                    using (SqlCommand cmd = new SqlCommand(@"delete Sys_ExportLog where Export_Date < getDate() - @deleteDaysB4Date", con))
                     {
                         cmd.CommandTimeout = 600;
                         cmd.Parameters.AddWithValue("@deleteDaysB4Date", 180);
@@ -262,7 +271,6 @@ namespace MelraFen
                 Common.EventLogging.writeEventLog(event4, 'E', "");
                 Utility.writeLog(serviceLogPath, "MelraFen.log", event4, true);
             }
-            iDayToRetainXML *= -1;
             RunAsciiLogMaint(iDayToRetainXML, agencyList);
             XMLArchiveMaint(iDayToRetainXML, agencyList);
         }
