@@ -18,6 +18,7 @@ namespace MelraFen.Tests
     internal sealed class TestDb : IDisposable
     {
         public static readonly string RepoRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+        public static readonly string Schema = Path.Combine(RepoRoot, "src/MelraFen/Database/Schema.sql");
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "melrafen-" + Guid.NewGuid().ToString("N"));
         public readonly string DataFolder;
         public readonly string ClinicalFolder;
@@ -38,9 +39,8 @@ namespace MelraFen.Tests
             DataFolder = Path.Combine(Folder, "data");
             ClinicalFolder = Path.Combine(Folder, "clinical") + "/";
             Directory.CreateDirectory(ClinicalFolder);
-            string schema = Path.Combine(RepoRoot, "src/MelraFen/Database/Schema.sql");
-            SqlCmd("ZENVORIA", "-i", schema);
-            SqlCmd("AGENCY", "-i", schema);
+            SqlCmd("ZENVORIA", "-i", Schema);
+            SqlCmd("AGENCY", "-i", Schema);
             Exec("insert into Sys_System (Description, Text) values ('sClinicalFolder', @p0)", ClinicalFolder);
             Exec("insert into Sys_System (Description, Text) values ('sClinicalXML', 'N')");
             Exec("insert into Sys_System (Description, Text) values ('sClinicalDatabase', 'AGENCY')");
