@@ -596,6 +596,10 @@ namespace MelraFen
                     {
                         medicareNo.terminated = "Y"; ;
                     }
+                    else
+                    {
+                        medicareNo.terminated = "N";
+                    }
 
                     medicareNo.pessimisticScheduling = "N";
                     medicareNo.staffing = "N";

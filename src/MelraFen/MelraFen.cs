@@ -434,6 +434,7 @@ namespace MelraFen
                     using (cmd = new SqlCommand(this.sql.ToString(), this.profile.zenvoriaSystem.sqlDbConnection))
                     {
                         cmd.Parameters.AddWithValue("@patCode", this.profile.patientAccount);
+                        new Utilities().FormatSSNo(ref this.profile.patientSSN);
                         cmd.Parameters.AddWithValue("@SSN", this.profile.patientSSN);
                         cmd.Parameters.AddWithValue("@lastName", this.profile.patientLast);
                         cmd.Parameters.AddWithValue("@user", "System");
