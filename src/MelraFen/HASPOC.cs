@@ -82,7 +82,7 @@ namespace MelraFen
                         strMessage = string.Format("Diagnosis code {0} not found. Admit: {1} 485 not imported", dxCode, patientMRNum);
                         return;
                     }
-                    dxNoteList[dxCode] = description;
+                    dxNoteList[dxCode] = description.Trim() + "A";
                 }
             }
         }
