@@ -62,7 +62,7 @@ namespace MelraFen
             string version = getTextForTag(doc, "SET_VERSION", 0);
             string hhsosId = getTextForTag(doc, "HHSOS_ID", 0);
             string record = getTextForTag(doc, "ASSESSMENT_RECORD", 0);
-            Completed = getTextForTag(doc, "COMPLETED ", 0);
+            Completed = getTextForTag(doc, "COMPLETED", 0);
             patientAcct = accountNum.ToUpper();
             patientMRNum = mrNumAdmit.ToUpper();
             episodeNum = episode;

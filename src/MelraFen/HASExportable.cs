@@ -96,16 +96,16 @@ namespace MelraFen
 
         /// <summary>
         /// Records the outcome: the Sys_ExportLog row, the SOS log line and, when bKeepXml and
-        /// sClinicalXML = Y, the XML in the clinical folder's XML\. bDataFile tells whether the
-        /// record also leaves a data file line.
+        /// sClinicalXML = Y, the XML in the clinical folder's XML\. bDataFile (dataFileFlag) tells
+        /// that the record's data file lines need no outcome of their own.
         /// </summary>
         public bool export(bool bError, bool bKeepXml, bool bDataFile)
         {
             bErrorFound = bError;
             dataFileFlag = bDataFile;
             XmlDocument outcome = exportDoc.DocumentElement != null ? exportDoc : doc;
-            Utility.updateExportLog(zenvoriaSystem.sqlDbConnection, outcome, strMessage, bError ? "Error" : "Success",
-                strHASCodeName, getTextForTag(doc, "HHSOS_ID"), uuid);
+            Utility.updateExportLog(zenvoriaSystem.sqlDbConnection, outcome, strMessage ?? string.Empty, bError ? "Error" : "Success",
+                strHASCodeName ?? string.Empty, getTextForTag(doc, "HHSOS_ID"), uuid);
             if (bKeepXml && systemXmlFlag)
             {
                 log.logXML(outcome, zenvoriaSystem.getSystemValue("sClinicalFolder"), uuid);
@@ -115,15 +115,15 @@ namespace MelraFen
         }
 
         /// <summary>
-        /// Appends one fixed-width line to this record type's data file in the clinical folder.
+        /// Appends one fixed-width line to this record type's data file in the clinical folder, and
+        /// records the outcome unless that is done already (dataFileFlag).
         /// </summary>
         public bool export(string line)
         {
-            dataFileFlag = true;
             string folder = zenvoriaSystem.getSystemValue("sClinicalFolder");
             log.createDir(folder);
             File.AppendAllText(folder + GetType().Name + ".txt", line + Environment.NewLine);
-            return true;
+            return dataFileFlag || export(false, true, true);
         }
 
         public void logMessage()

@@ -384,7 +384,10 @@ namespace MelraFen
             if (assessment.submitterID.Replace(" ", "") == "-1")
                 return true; // this states no scrubbing record found but due to setting flags as no checks needed we let it go thru
             if (string.IsNullOrEmpty(assessment.submitterID))
+            {
+                lastErrorMsg = "Oasis Agency Code missing";
                 return false; // fail missing agency id
+            }
 
             // now the agency is valid so we check for the match on the Taxonomy code on the oasis
             string taxonomyCode = string.Empty; // this is the expected code on the oasis and should be on file
