@@ -5,10 +5,14 @@ namespace MelraFen
     internal class LocationOfCare : HASExportable
     {
         private HasPatient hasPatient;
-        private Utilities log = new Utilities();
+        protected Utilities log = new Utilities();
+        protected string codeTag = "LOCATION_CODE";
+        protected string categoryType = "Location of Care";
+        protected string container = "LOCATIONOFCARE";
+        protected string moduleName = ZENVORIASystemLog.ModuleName.Location;
         public string strPatCode;
         public string strPatMR;
-        public string strLocationCode;
+        public string strCareCode;
         public string strEffectiveDate;
 
         public override void parseXml(string xml, ZENVORIASystem zenvoriaSys)
@@ -18,7 +22,7 @@ namespace MelraFen
             doc.LoadXml(xml);
             strPatCode = getTextForTag(doc, "PATIENT_CODE");
             strPatMR = getTextForTag(doc, "PATIENT_MR_NUM_ADMIT");
-            strLocationCode = getTextForTag(doc, "LOCATION_CODE");
+            strCareCode = getTextForTag(doc, codeTag);
             strEffectiveDate = getTextForTag(doc, "EFFECTIVE_DATE");
             strHASCodeName = hasPatient.getName(strPatCode);
         }
@@ -28,25 +32,30 @@ namespace MelraFen
             Category category = new Category(zenvoriaSystem);
             if (!hasPatient.validAdmitId(strPatCode, strPatMR))
                 strMessage = string.Format("No match found for Admit#: {0}", strPatMR);
-            else if (!category.verify("Location of Care", strLocationCode) || !category.Is_Active)
-                strMessage = string.Format("invalid or inactive Location of Care code: {0}", strLocationCode);
+            else if (!category.verify(categoryType, strCareCode) || !category.Is_Active)
+                strMessage = string.Format("invalid or inactive {0} code: {1}", categoryType, strCareCode);
         }
 
         public override bool export()
         {
-            exportDoc.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><HHSOS><LOCATIONOFCARE></LOCATIONOFCARE></HHSOS>");
-            exportDoc.SelectSingleNode("/HHSOS/LOCATIONOFCARE").AppendChild(exportDoc.ImportNode(doc.DocumentElement, true));
+            exportDoc.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><HHSOS><" + container + "></" + container + "></HHSOS>");
+            exportDoc.SelectSingleNode("/HHSOS/" + container).AppendChild(exportDoc.ImportNode(doc.DocumentElement, true));
             bool bError = !string.IsNullOrEmpty(strMessage);
             if (!bError)
             {
-                strMessage = string.Format("Location of Care {0} effective {1} patient: {2} admit: {3}", strLocationCode, strEffectiveDate, strPatCode, strPatMR);
+                strMessage = string.Format("{0} {1} effective {2} patient: {3} admit: {4}", categoryType, strCareCode, strEffectiveDate, strPatCode, strPatMR);
                 ZENVORIASystemLog sysLog = new ZENVORIASystemLog();
                 sysLog.sqlConnect = zenvoriaSystem.sqlDbConnection;
-                sysLog.BillingModule = ZENVORIASystemLog.ModuleName.Location;
+                sysLog.BillingModule = moduleName;
                 sysLog.Update(strMessage);
             }
-            log.LogLocation(zenvoriaSystem.getSystemValue("sClinicalFolder"), strMessage);
+            logCare(zenvoriaSystem.getSystemValue("sClinicalFolder"), strMessage);
             return export(bError, false, false);
+        }
+
+        protected virtual void logCare(string path, string msg)
+        {
+            log.LogLocation(path, msg);
         }
     }
 }
