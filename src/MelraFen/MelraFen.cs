@@ -109,11 +109,11 @@ namespace MelraFen
                 EventLogging.writeEventLog("Agencies polling: " + iAgencyCount.ToString(), 'I');
 
                 //start the daily maintenance
-                if (!Int32.TryParse(regVal.readReg("DeVeroXMLRetainDays"), out intervalValue))
+                if (!Int32.TryParse(regVal.readReg("DeVeroXMLRetainDays"), out int retainDays))
                 {
-                    intervalValue = 30;
+                    retainDays = 30;
                 }
-                maintenance = new ArchiveMaintance { agencyList = agencyList, iDayToRetainXML = intervalValue, bShouldRun = true };
+                maintenance = new ArchiveMaintance { agencyList = agencyList, iDayToRetainXML = retainDays, bShouldRun = true };
                 new Thread(maintenance.StartTimer).Start();
             }
             catch (Exception ex)
