@@ -126,6 +126,41 @@ namespace MelraFen
             return dataFileFlag || export(false, true, true);
         }
 
+        /// <summary>
+        /// Fills an entity record's HasEntity (physician, referrer, facility, insurance) with the type
+        /// and the tags they all carry; the code comes from codeTag.
+        /// </summary>
+        private protected void parseEntity(HasEntity entity, string entityType, string codeTag)
+        {
+            entity.zenvoriaSystem = zenvoriaSystem;
+            entity.strEntityType = entityType;
+            entity.strAddress1 = getTextForTag(doc, "ADDRESS");
+            entity.strAddress2 = getTextForTag(doc, "ADDRESS2");
+            entity.strCity = getTextForTag(doc, "CITY");
+            entity.strStateCode = getTextForTag(doc, "STATE");
+            entity.strZipCode = getTextForTag(doc, "ZIP_CODE");
+            entity.strEmailAddr = getTextForTag(doc, "EMAIL");
+            entity.strEntityCode = getTextForTag(doc, codeTag);
+            entity.Foreign_Id = getIntForTag(doc, "HHSOS_ID");
+            entity.strIsActive = getTextForTag(doc, "STATUS");
+            entity.phones.Add("B", getTextForTag(doc, "PHONE_NUM"));
+            entity.phones.Add("F", getTextForTag(doc, "FAX_NUM"));
+        }
+
+        /// <summary>
+        /// Inserts or updates an entity record's Adm_Entity row and phones, as HASCaregivers does for
+        /// users; the caller records the outcome.
+        /// </summary>
+        private protected bool exportEntity(HasEntity entity, string container)
+        {
+            exportDoc.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><HHSOS><" + container + "></" + container + "></HHSOS>");
+            exportDoc.SelectSingleNode("/HHSOS/" + container).AppendChild(exportDoc.ImportNode(doc.DocumentElement, true));
+            entity.strIfacePath = zenvoriaSystem.getSystemValue("sClinicalFolder");
+            bool exported = entity.Export();
+            strMessage = entity.strMessage;
+            return exported;
+        }
+
         public void logMessage()
         {
             logMessage(bErrorFound);
