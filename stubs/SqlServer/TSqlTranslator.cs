@@ -328,24 +328,7 @@ namespace System.Data.SqlClient
                     output.AddRange(t.GetRange(k, end - k + 1));
                     k = end + 1;
                 }
-                int stop = k;
-                int depth = 0;
-                while (stop < t.Count)
-                {
-                    if (t[stop].IsSymbol("("))
-                    {
-                        depth++;
-                    }
-                    else if (t[stop].IsSymbol(")"))
-                    {
-                        depth--;
-                    }
-                    else if (depth == 0 && t[stop].IsWord("FROM", "WHERE", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT", "INTERSECT"))
-                    {
-                        break;
-                    }
-                    stop++;
-                }
+                int stop = SelectListEnd(t, k, false);
                 List<List<Token>> items = Split(t, k, stop);
                 for (int c = 0; c < items.Count; c++)
                 {
@@ -446,24 +429,7 @@ namespace System.Data.SqlClient
                     k++;
                 }
             }
-            int stop = k;
-            int depth = 0;
-            while (stop < t.Count)
-            {
-                if (t[stop].IsSymbol("("))
-                {
-                    depth++;
-                }
-                else if (t[stop].IsSymbol(")"))
-                {
-                    depth--;
-                }
-                else if (depth == 0 && (t[stop].IsSymbol(";") || t[stop].IsWord("FROM", "WHERE", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT", "INTERSECT", "INTO")))
-                {
-                    break;
-                }
-                stop++;
-            }
+            int stop = SelectListEnd(t, k, true);
             var output = t.GetRange(0, k);
             List<List<Token>> items = Split(t, k, stop);
             for (int c = 0; c < items.Count; c++)
@@ -1608,6 +1574,32 @@ namespace System.Data.SqlClient
         private static bool Eq(string a, string b)
         {
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Where the select list that starts at k ends: the first FROM, WHERE, GROUP, ORDER, HAVING or
+        /// set operator outside brackets, and with intoEnds also INTO or ;.
+        /// </summary>
+        private static int SelectListEnd(List<Token> t, int k, bool intoEnds)
+        {
+            int depth = 0;
+            for (; k < t.Count; k++)
+            {
+                if (t[k].IsSymbol("("))
+                {
+                    depth++;
+                }
+                else if (t[k].IsSymbol(")"))
+                {
+                    depth--;
+                }
+                else if (depth == 0 && (t[k].IsWord("FROM", "WHERE", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT", "INTERSECT")
+                    || intoEnds && (t[k].IsSymbol(";") || t[k].IsWord("INTO"))))
+                {
+                    break;
+                }
+            }
+            return k;
         }
     }
 }
