@@ -169,7 +169,7 @@ namespace MelraFen
                                 if (getPrimaryDiagnosis(dx.Key, out sDiagnosis, out dtExpire, out dxId))
                                 {
                                     dxIdList[dxId] = dx.Value;
-                                    dxNoteList[dx.Key] = sDiagnosis;
+                                    dxNoteList[dx.Key] = sDiagnosis + "A";
                                 }
                                 else
                                 {
@@ -182,7 +182,7 @@ namespace MelraFen
                                 if (getDiagnosis(dx.Key, out sDiagnosis, out dtExpire, out dxId))
                                 {
                                     dxIdList[dxId] = dx.Value;
-                                    dxNoteList[dx.Key] = sDiagnosis;
+                                    dxNoteList[dx.Key] = sDiagnosis + "A";
                                 }
                                 else
                                 {
@@ -229,6 +229,10 @@ namespace MelraFen
                     {
                         strMessage = certRec.lastErrorMsg;
                     }
+                }
+                if (string.IsNullOrEmpty(strMessage) && !certRec.getPatOrder(dxGuid, strDoctorCode, effectiveDate, dxNoteList))
+                {
+                    strMessage = certRec.lastErrorMsg;
                 }
             }
             Common.Utility.CleanupDataAccess(command);
@@ -435,6 +439,11 @@ namespace MelraFen
                 logMessage(true);
             }
             return success;
+        }
+
+        protected override void logRecord(Utilities log, string path, string msg)
+        {
+            log.LogDiagnosis(path, msg);
         }
     }
 }

@@ -143,5 +143,10 @@ namespace MelraFen
             }
             return exportResult;
         }
+
+        protected override void logRecord(Utilities log, string path, string msg)
+        {
+            log.LogVisit(path, msg);
+        }
     }
 }

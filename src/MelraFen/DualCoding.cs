@@ -353,5 +353,10 @@ namespace MelraFen
             }
             return dxIsIcd10;
         }
+
+        protected override void logRecord(Utilities log, string path, string msg)
+        {
+            log.LogDiagnosis(path, msg);
+        }
     }
 }

@@ -207,5 +207,10 @@ namespace MelraFen
                 }
             }
         }
+
+        protected override void logRecord(Utilities log, string path, string msg)
+        {
+            log.LogAssessment(path, msg);
+        }
     }
 }

@@ -117,5 +117,10 @@ namespace MelraFen
 			}
 			return result;
 		}
+
+		protected override void logRecord(Utilities log, string path, string msg)
+		{
+			log.LogAuth(path, msg);
+		}
 	}
 }

@@ -111,5 +111,10 @@ namespace MelraFen
 		{
 			caregiversEntity.Validate();
 		}
+
+		protected override void logRecord(Utilities log, string path, string msg)
+		{
+			log.LogEntity(path, msg);
+		}
 	}
 }

@@ -1,7 +1,7 @@
 /*
  * Base of every clinical record type: reads the record's tags, and records each record's outcome.
  * export(bool...) leaves one Sys_ExportLog row with the record's XML, its message, Error or
- * Success, its HAS code, HHSOS_ID and uuid, writes the message to the agency's SOS log and, with
+ * Success, its HAS code, HHSOS_ID and uuid, writes the message to its type's SOS log and, with
  * sClinicalXML = Y, keeps the XML in the clinical folder's XML\. export(string) appends a
  * fixed-width line to the record type's data file in the clinical folder, for HAS to import.
  */
@@ -168,8 +168,16 @@ namespace MelraFen
 
         public void logMessage(bool bError)
         {
-            log.Add(zenvoriaSystem.getSystemValue("sClinicalFolder"),
+            logRecord(log, zenvoriaSystem.getSystemValue("sClinicalFolder"),
                 string.Format("{0} {1} {2} {3}: {4}", GetType().Name, bError ? "Error" : "Success", uuid, strHASCodeName, strMessage));
+        }
+
+        /// <summary>
+        /// Writes a record's outcome line to its type's SOS log; SOSSysLog for a type that names none.
+        /// </summary>
+        protected virtual void logRecord(Utilities log, string path, string msg)
+        {
+            log.Add(path, msg);
         }
 
         private static XmlNodeList tagList(XmlNode node, string tag)

@@ -26,5 +26,10 @@ namespace MelraFen
 		{
 			facilityEntity.Validate();
 		}
+
+		protected override void logRecord(Utilities log, string path, string msg)
+		{
+			log.LogEntity(path, msg);
+		}
 	}
 }

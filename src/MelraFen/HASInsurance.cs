@@ -37,5 +37,10 @@ namespace MelraFen
 		{
 			insuranceEntity.Validate();
 		}
+
+		protected override void logRecord(Utilities log, string path, string msg)
+		{
+			log.LogEntity(path, msg);
+		}
 	}
 }

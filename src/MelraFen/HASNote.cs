@@ -60,5 +60,10 @@ namespace MelraFen
                 patientAcct, dateProvided, chargeCode, foreignKey);
             return export(false, false, false);
         }
+
+        protected override void logRecord(Utilities log, string path, string msg)
+        {
+            log.LogVisit(path, msg);
+        }
     }
 }

@@ -10,7 +10,6 @@ namespace MelraFen
         private HasPatient hasPatient;
         private HasDate hasDate = new HasDate();
         private Cert485 cert485;
-        private Utilities log = new Utilities();
         private List<string> dxCodes = new List<string>();
         private Dictionary<string, string> dxNoteList = new Dictionary<string, string>();
         private DateTime startDate, endDate, effectiveDate;
@@ -101,7 +100,6 @@ namespace MelraFen
             bool bError = !string.IsNullOrEmpty(strMessage);
             strMessage = bError ? string.Format("Admit#: {0}, {1}", patientMRNum, strMessage)
                 : string.Format("485 Imported: Admit#: {0} cert {1:MM/dd/yyyy}-{2:MM/dd/yyyy} order {3:MM/dd/yyyy}", patientMRNum, startDate, endDate, effectiveDate);
-            log.Log485(zenvoriaSystem.getSystemValue("sClinicalFolder"), strMessage);
             return export(bError, false, false);
         }
 
@@ -111,6 +109,11 @@ namespace MelraFen
             bool valid = hasDate.isValid;
             date = valid ? hasDate.dateObject : new DateTime();
             return valid;
+        }
+
+        protected override void logRecord(Utilities log, string path, string msg)
+        {
+            log.Log485(path, msg);
         }
     }
 }

@@ -38,5 +38,10 @@ namespace MelraFen
 		{
 			physicianEntity.Validate();
 		}
+
+		protected override void logRecord(Utilities log, string path, string msg)
+		{
+			log.LogEntity(path, msg);
+		}
 	}
 }

@@ -80,5 +80,10 @@ namespace MelraFen
             export(false, true);
             return true;
         }
+
+        protected override void logRecord(Utilities log, string path, string msg)
+        {
+            log.LogPatient(path, msg);
+        }
     }
 }

@@ -28,5 +28,10 @@ namespace MelraFen
 		{
 			referrerEntity.Validate();
 		}
+
+		protected override void logRecord(Utilities log, string path, string msg)
+		{
+			log.LogEntity(path, msg);
+		}
 	}
 }

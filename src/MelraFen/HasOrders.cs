@@ -225,6 +225,7 @@ namespace MelraFen
 
         public bool verify()
         {
+            int certId = 0;
             sql.Clear();
 
             //
@@ -304,8 +305,18 @@ namespace MelraFen
                     }
 
                     bResult = true;
+                    while (rdr.Read())
+                    {
+                        certId = rdr["Pat_Cert_ID"] as int? ?? 0;
+                    }
                 }
             }
+            if (ordersTracking.strTrackingItem == "485")
+            {
+                updatePocSignature(certId);
+                create485Update();
+            }
+            updateAllDocs(certId);
             return bResult;
         }
 

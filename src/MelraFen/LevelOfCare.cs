@@ -15,7 +15,7 @@ namespace MelraFen
             moduleName = ZENVORIASystemLog.ModuleName.Level;
         }
 
-        protected override void logCare(string path, string msg)
+        protected override void logRecord(Utilities log, string path, string msg)
         {
             log.LogLevel(path, msg);
         }

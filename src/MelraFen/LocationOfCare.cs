@@ -5,7 +5,6 @@ namespace MelraFen
     internal class LocationOfCare : HASExportable
     {
         private HasPatient hasPatient;
-        protected Utilities log = new Utilities();
         protected string codeTag = "LOCATION_CODE";
         protected string categoryType = "Location of Care";
         protected string container = "LOCATIONOFCARE";
@@ -49,11 +48,10 @@ namespace MelraFen
                 sysLog.BillingModule = moduleName;
                 sysLog.Update(strMessage);
             }
-            logCare(zenvoriaSystem.getSystemValue("sClinicalFolder"), strMessage);
             return export(bError, false, false);
         }
 
-        protected virtual void logCare(string path, string msg)
+        protected override void logRecord(Utilities log, string path, string msg)
         {
             log.LogLocation(path, msg);
         }

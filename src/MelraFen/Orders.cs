@@ -106,5 +106,10 @@ namespace MelraFen
             }
             return ret;
         }
+
+        protected override void logRecord(Utilities log, string path, string msg)
+        {
+            log.LogOrders(path, msg);
+        }
     }
 }

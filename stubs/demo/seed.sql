@@ -63,7 +63,8 @@ INSERT INTO Chg_Master (Charge_Code, Description, Modality_ID, Is_Active, Is_Bil
 GO
 
 -- The existing patient DEMO1, admitted 10/01/2026 as DEMO1-01 with Medicare first, and its first
--- cert period (10/01/2026-11/29/2026) with a plan of care order.
+-- cert period (10/01/2026-11/29/2026) with a plan of care order (Foreign_ID 7000, the sample
+-- diagnosis record's guid), its box-11 diagnosis note and a document received 10/20/2026.
 INSERT INTO Pat_Master (Patient_Code, Soc_Sec_No, Name_First, Name_Last, Name_Full, Birth_Date, Create_User, Create_Date)
 VALUES ('DEMO1', '123-45-6789', 'Dana', 'Demo', 'Demo, Dana', '1950-04-12', 'System', '2026-10-01')
 INSERT INTO Pat_Admit (Patient_ID, Sequence, Med_Rec_No, Admit_Date, Create_User, Create_Date)
@@ -78,5 +79,10 @@ SELECT pcp.Patient_ID, pcp.Admit_ID, pcp.Pat_Cert_ID, '2026-10-01',
     (SELECT Entity_ID FROM Adm_Entity WHERE Entity_Type = 'Doctor' AND Entity_Code = 'DRSEED'), 'Y', 'N', 'N',
     (SELECT Category_ID FROM Adm_Category WHERE Category_Type = 'Document Type' AND Category_Code = '485'), '2026-10-01', 7000
 FROM Pat_Cert_Period pcp INNER JOIN Pat_Admit pa ON pa.Admit_ID = pcp.Admit_ID
+WHERE pa.Med_Rec_No = 'DEMO1-01' AND pcp.Start_Date = '2026-10-01'
+INSERT INTO Pat_Order_Note (Pat_Order_ID, Box_No, Note, Modified_Date)
+SELECT Pat_Order_ID, 11, 'I10       Essential (primary) hypertension', '2026-10-01' FROM Pat_Order WHERE Foreign_ID = 7000
+INSERT INTO Pat_Document (Pat_Cert_ID, Received_Date)
+SELECT pcp.Pat_Cert_ID, '2026-10-20' FROM Pat_Cert_Period pcp INNER JOIN Pat_Admit pa ON pa.Admit_ID = pcp.Admit_ID
 WHERE pa.Med_Rec_No = 'DEMO1-01' AND pcp.Start_Date = '2026-10-01'
 GO

@@ -97,9 +97,15 @@ namespace MelraFen.Tests
             using (var db = Clinic.Seed(new TestDb()))
             {
                 string message;
-                Assert.True(db.Import("diagnoses", Dx("dx1", "<PRIMARY_DIAGNOSIS_CODE>I10</PRIMARY_DIAGNOSIS_CODE><PRIMARY_DIAGNOSIS_CODE_DATE>20261001</PRIMARY_DIAGNOSIS_CODE_DATE>"
-                    + "<DIAGNOSIS_CODE_2>E11.9</DIAGNOSIS_CODE_2><DIAGNOSIS_CODE_2_DATE>20261001</DIAGNOSIS_CODE_2_DATE>"), out message), message);
+                // The plan of care order named by the record's guid (Foreign_ID 7000) takes its date, doctor and box-11 note.
+                db.Exec("insert into Pat_Order_Note (Pat_Order_ID, Box_No, Note) select Pat_Order_ID, 11, 'old' from Pat_Order where Foreign_ID = 7000");
+                Assert.True(db.Import("diagnoses", Dx("dx1", "<PRIMARY_DIAGNOSIS_CODE>E11.9</PRIMARY_DIAGNOSIS_CODE><PRIMARY_DIAGNOSIS_CODE_DATE>20261001</PRIMARY_DIAGNOSIS_CODE_DATE>"
+                    + "<DIAGNOSIS_CODE_2>I10</DIAGNOSIS_CODE_2><DIAGNOSIS_CODE_2_DATE>20261001</DIAGNOSIS_CODE_2_DATE>")
+                    .Replace(">10701</DIAGNOSIS_DATA_GUID>", ">7000</DIAGNOSIS_DATA_GUID>").Replace(">10012026<", ">10022026<"), out message), message);
                 Assert.Equal(new[] { "Success: Updated for admit DEMO1-01" }, db.Outcome("dx1"));
+                Assert.Equal(1, db.Count("Pat_Order", "Foreign_ID = 7000 and Order_Date = '2026-10-02' and Ent_Doctor_ID = (select Entity_ID from Adm_Entity where Entity_Code = 'DRSEED')"));
+                Assert.Equal(Clinic.Note("E119", Clinic.E119) + Clinic.Note("I10", Clinic.I10),
+                    db.Exec("select Note from Pat_Order_Note where Box_No = 11 and Pat_Order_ID = (select Pat_Order_ID from Pat_Order where Foreign_ID = 7000)"));
 
                 // Dual coding: the ICD-10 codes (Adm_Diagnosis rows of the agency with an Order_No) become the 485 note, box 11.
                 db.Exec("insert into Adm_Diagnosis (Diagnosis_Code, Description, Expire_Date, Order_No, Icd_Version, Is_Surgical) values ('I10', @p0, '2099-12-31', 1, 10, 'N')", Clinic.I10);
@@ -241,8 +247,17 @@ namespace MelraFen.Tests
                     + "<ORDER_DATE>10042026</ORDER_DATE><SENT_DATE>10052026</SENT_DATE><RETURNED_DATE>10122026</RETURNED_DATE><EPISODE_NUM>1</EPISODE_NUM>"
                     + "<EPISODE_START_DATE>10012026</EPISODE_START_DATE><EPISODE_END_DATE>11292026</EPISODE_END_DATE></ORDER>";
                 string message;
+                db.Exec("insert into Pat_Document (Pat_Cert_ID, Received_Date) select Pat_Cert_ID, null from Pat_Cert_Period");
                 Assert.True(db.Import("orders", string.Format(Order, "or1", "DEMO1"), out message), message);
                 Assert.Equal(new[] { "Success: admit: DEMO1-01" }, db.Outcome("or1"));
+                Assert.Equal(1, db.Count("Pat_Cert_Period", "Docs_Rcvd = 'N'"));
+
+                // A plan of care item: the cert's 485 order takes the record's doctor and signature, the cert its received documents.
+                db.Exec("insert into Adm_Entity (Entity_Type, Entity_Code, Name_Last, Is_Active) values ('Doctor', 'DRZ2', 'Zed', 'Y')");
+                db.Exec("update Pat_Document set Received_Date = '2026-10-20'");
+                Assert.True(db.Import("orders", string.Format(Order, "or3", "DEMO1").Replace(">ORDER<", ">POC<").Replace("DRSEED", "DRZ2"), out message), message);
+                Assert.Equal(1, db.Count("Pat_Order", "Foreign_ID = 7000 and Is_Signed = 'Y' and Ent_Doctor_ID = (select Entity_ID from Adm_Entity where Entity_Code = 'DRZ2')"));
+                Assert.Equal(1, db.Count("Pat_Cert_Period", "Docs_Rcvd = 'Y'"));
 
                 Assert.False(db.Import("orders", string.Format(Order, "or2", "NOPE"), out message));
                 Assert.Equal("Invalid Patient code found: NOPE", message);

@@ -126,7 +126,7 @@ namespace MelraFen.Tests
                 Orders order = null;
                 Func<string, string, bool> verify = (item, certStart) =>
                 {
-                    order = new Orders { zenvoriaSystem = db.System, strTrackingItem = item, strPatMR = "DEMO1-01", strCertStart = certStart, strOrderDate = "10042026" };
+                    order = new Orders { zenvoriaSystem = db.System, strTrackingItem = item, strPatMR = "DEMO1-01", strCertStart = certStart, strCertEnd = "11292026", strOrderDate = "10042026" };
                     return new HasOrders(order).verify();
                 };
 

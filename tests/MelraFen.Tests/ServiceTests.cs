@@ -186,6 +186,8 @@ namespace MelraFen.Tests
                 Assert.NotNull(element);
                 Assert.Equal("p-uuid-1", element.GetAttribute("uuid"));
                 Assert.Equal("true", element.GetAttribute("success"));
+                Assert.Contains("HASPhysicians Success p-uuid-1", File.ReadAllText(db.ClinicalFolder + @"\SOSEntityLog.txt")); // its type's SOS log
+                Assert.False(File.Exists(db.ClinicalFolder + @"\SOSSysLog.txt") && File.ReadAllText(db.ClinicalFolder + @"\SOSSysLog.txt").Contains("p-uuid-1"));
                 Assert.NotNull(polled);
                 Assert.InRange(DateTime.Parse(polled), start, DateTime.Now);
                 Assert.Equal("2000-01-01 00:00:00", Registry.GetValue(ConnStatus, "AGENCY", null)); // not again before dbLogInterval
