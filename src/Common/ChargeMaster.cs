@@ -44,17 +44,23 @@ namespace Common
             {
                 cmd.Parameters.AddWithValue("@code" + i, codeList[i]);
             }
-            rdr = cmd.ExecuteReader();
-            if (rdr.HasRows)
+            try
             {
-                while (rdr.Read())
+                rdr = cmd.ExecuteReader();
+                if (rdr.HasRows)
                 {
-                    // A null Charge_Id becomes key 0 and a null Description becomes an empty
-                    // string. Dictionary.Add throws if two rows give the same key.
-                    chargeList.Add((rdr["Charge_Id"] as int? ?? default(int)), ((rdr["Description"] as string ?? "").Trim()));
+                    while (rdr.Read())
+                    {
+                        // A null Charge_Id becomes key 0 and a null Description becomes an empty
+                        // string. Dictionary.Add throws if two rows give the same key.
+                        chargeList.Add((rdr["Charge_Id"] as int? ?? default(int)), ((rdr["Description"] as string ?? "").Trim()));
+                    }
                 }
             }
-            Utility.CleanupDataAccess(rdr, cmd);
+            finally
+            {
+                Utility.CleanupDataAccess(rdr, cmd);
+            }
         }
 
         /// <summary>
@@ -88,15 +94,21 @@ namespace Common
             sql.AppendFormat("use [{0}] ", zenvoriaSystem.dbName);
             sql.AppendFormat("select Charge_Id, Description from Chg_Master where Is_Active = 'Y' and Modality_ID = {0}", modality);
             cmd = new SqlCommand(sql.ToString(), zenvoriaSystem.sqlDbConnection);
-            rdr = cmd.ExecuteReader();
-            if (rdr.HasRows)
+            try
             {
-                while (rdr.Read())
+                rdr = cmd.ExecuteReader();
+                if (rdr.HasRows)
                 {
-                    chargeList.Add((rdr["Charge_Id"] as int? ?? default(int)), ((rdr["Description"] as string ?? "").Trim()));
+                    while (rdr.Read())
+                    {
+                        chargeList.Add((rdr["Charge_Id"] as int? ?? default(int)), ((rdr["Description"] as string ?? "").Trim()));
+                    }
                 }
             }
-            Utility.CleanupDataAccess(rdr, cmd);
+            finally
+            {
+                Utility.CleanupDataAccess(rdr, cmd);
+            }
         }
 
         /// <summary>

@@ -170,7 +170,7 @@ namespace Common
             }
             catch (DirectoryNotFoundException)
             {
-                Utility.createDir(IfaceFolder + "\\archive\\Uploads\\");
+                Utility.createDir(Path.GetDirectoryName(destFile));
                 Utility.createDir(IfaceFolder + "\\archive\\Downloads\\");
                 File.Copy(sourceFile, destFile, true);
             }

@@ -74,12 +74,12 @@ namespace Common {
         }
 
         public string DataSourceLookup(string dsName) {
-            var tmp = regODBCPath.OpenSubKey(DefaultDataSource);
+            var tmp = regODBCPath.OpenSubKey(dsName);
             lock (_filelockStatic) {
                 var dsValue = tmp.GetValue("Server", "No match Found - Server").ToString();
 
                 temp = "MultipleActiveResultSets=True;";
-                if (DefaultDataSource.ToLower().Substring(0, 9) == "mssqlauth") {
+                if (dsName.ToLower().StartsWith("mssqlauth")) {
                     temp += string.Format("data source={0};persist security info=True;User ID={1};Password={2};", dsValue, Utility.getWindowsUserId(), Utility.EncodeDecode(readReg("SQLPassword2")));
                 } else {
                     temp += string.Format("Trusted_Connection=yes;integrated security=SSPI;data source={0};", dsValue);
@@ -96,7 +96,7 @@ namespace Common {
                 string dataSourceValue = regODBCPath.OpenSubKey(dataSource).GetValue("Server", "No match Found - Server").ToString();
 
                 var ConnectString = new SqlConnectionStringBuilder();
-                if (dataSource.ToLower().Substring(0, 9) == "mssqlauth") {
+                if (dataSource.ToLower().StartsWith("mssqlauth")) {
                     ConnectString.DataSource = "tcp:" + dataSourceValue + "," + readReg("SQL Port");
                     ConnectString.UserID = readReg("UserID");
                     ConnectString.Password = Utility.EncodeDecode(readReg("SQLPassword2"));
@@ -122,7 +122,7 @@ namespace Common {
                 lock (_filelockStatic) {
                     var ConnectString = new SqlConnectionStringBuilder();
 
-                    if (DefaultDataSource.ToLower().Substring(0, 9) == "mssqlauth") {
+                    if (DefaultDataSource.ToLower().StartsWith("mssqlauth")) {
                         ConnectString.DataSource = "tcp:" + DfltDataSrc() + "," + readReg("SQL Port");
                         ConnectString.UserID = readReg("UserID");
                         ConnectString.Password = Utility.EncodeDecode(readReg("SQLPassword2"));
@@ -152,7 +152,7 @@ namespace Common {
                 if (dsValue == "No match Found - Server") {
                     return "";
                 } else {
-                    if (dataSource.ToLower().Substring(0, 9) == "mssqlauth") {
+                    if (dataSource.ToLower().StartsWith("mssqlauth")) {
                         return string.Format("data source={0};persist security info=True;User ID={1};Password={2};", dsValue, Utility.getWindowsUserId(), Utility.EncodeDecode(readReg("SQLPassword2")));
                     } else {
                         return "MultipleActiveResultSets=True;integrated security=SSPI;Trusted_Connection=yes;data source=" + dsValue + ";persist security info=False;";
@@ -224,7 +224,7 @@ namespace Common {
         }
 
         public void writeReg(string msg, string regKey) {
-            var tmp = regZENVORIAPath.OpenSubKey("CurrentConfig");
+            var tmp = regZENVORIAPath.OpenSubKey("CurrentConfig", true);
             System.DateTime clock = System.DateTime.Now;
 
             msg = string.Format("{0}-{1:00}-{2:00}-{3:00}:{4:00}:{5:00}\t {6}", clock.Year, clock.Month, clock.Day, clock.Hour, clock.Minute, clock.Second, msg);

@@ -74,17 +74,17 @@ namespace Common {
             DateTimeOffset returnDateTimeOffset;
 
             try {
-                returnDateTimeOffset = !string.IsNullOrEmpty(utcTimeString) ? TimeZoneInfo.ConvertTime(new DateTimeOffset(DateTime.Parse(utcTimeString)), TimeZoneInfo.FindSystemTimeZoneById(timezoneId)) : default;
+                returnDateTimeOffset = !string.IsNullOrEmpty(utcTimeString) ? TimeZoneInfo.ConvertTime(new DateTimeOffset(DateTime.Parse(utcTimeString, null, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal)), TimeZoneInfo.FindSystemTimeZoneById(timezoneId)) : default;
             } catch (Exception ex) {
                 string errMsg = ex.Message;
                 returnDateTimeOffset = default;
             }
 
-            return returnDateTimeOffset.DateTime.ToString();
+            return returnDateTimeOffset.Year != 1 ? returnDateTimeOffset.DateTime.ToString() : string.Empty;
         }
 
         public static string utcToLocal(string timezoneId, string utcTimeString) {
-            DateTime dateTime = DateTime.Parse(utcTimeString);
+            DateTime dateTime = DateTime.Parse(utcTimeString, null, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal);
             return TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(dateTime, DateTimeKind.Utc), TimeZoneInfo.FindSystemTimeZoneById(getTimeZone(timezoneId))).ToString();
         }
 

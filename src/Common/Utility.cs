@@ -198,7 +198,7 @@ namespace Common
         /// <summary>
         /// Reads the whole file into xmlData and then deletes it. Lines are joined with no line
         /// breaks, so XML markup stays intact, but text that spans lines has its words run together
-        /// at the line ends.
+        /// at the line ends. A file that fails to read is kept and gives an empty xmlData.
         /// </summary>
         public static void ReadAndDeleteXml(string path, out string xmlData)
         {
@@ -217,18 +217,16 @@ namespace Common
                                 xmlData += aLine;
                             }
                         }
+                        // The file is deleted once it was read whole, so a file is read by this
+                        // method at most once.
+                        File.Delete(path);
                     }
                     catch(Exception ex)
                     {
-                        // A read error is logged, not thrown; xmlData then holds whatever was read
-                        // before the error, possibly nothing.
-                        writeLog(path, "ExportLog.txt", "ReadXmlFromFile: " + ex.Message, true);
-                    }
-                    finally
-                    {
-                        // The finally block deletes the file whether or not the read worked, so a
-                        // file is read by this method at most once.
-                        File.Delete(path);
+                        // A read error is logged, not thrown; the file stays for a later call and
+                        // nothing of it is handed on.
+                        xmlData = string.Empty;
+                        writeLog(Path.GetDirectoryName(path) + Path.DirectorySeparatorChar, "ExportLog.txt", "ReadXmlFromFile: " + ex.Message, true);
                     }
                 }
             }
@@ -267,7 +265,7 @@ namespace Common
                         // A read error is only logged; LoadXml then runs on the partial or empty
                         // text, and empty or malformed text makes it throw XmlException to the
                         // caller.
-                        writeLog(path, "ExportLog.txt", "ReadXmlFromFile: " + ex.Message, true);
+                        writeLog(Path.GetDirectoryName(path) + Path.DirectorySeparatorChar, "ExportLog.txt", "ReadXmlFromFile: " + ex.Message, true);
                     }
                     doc.LoadXml(xmlData);
                 }
@@ -521,13 +519,17 @@ namespace Common
         /// <summary>
         /// Splits dateIn, which must already be digits only, into a slash-separated string in the
         /// given order and reports whether DateTime.TryParse accepts it. Fewer than eight
-        /// characters make Substring throw before any parse.
+        /// characters are not a date.
         /// </summary>
         public static bool IsDateValid(string dateIn, int format = (int)dateFormat.YYYYMMDD)
         {
             bool retValue = true;
             lock (_filelockStatic)
             {
+                if (dateIn.Length < 8)
+                {
+                    return false;
+                }
                 string midString;
                 if (format == (int)dateFormat.MMDDYYYY)
                 {

@@ -390,8 +390,10 @@ namespace Common
             cmd = new SqlCommand(query, sqlDbConnection);
             cmd.Parameters.AddWithValue("@tableName", tableName ?? string.Empty);
             rdr = cmd.ExecuteReader();
+            bool exists = rdr.HasRows;
+            rdr.Close();
 
-            if (!rdr.HasRows)
+            if (!exists)
             {
                 cmd = new SqlCommand(createString, sqlDbConnection);
 
@@ -504,6 +506,12 @@ namespace Common
                         while (rdr.Read())
                         {
                             value = (rdr["text"] as string ?? "").Trim();
+
+                            // a care type counts only with its description after the code
+                            if (value.IndexOf(' ') < 0)
+                            {
+                                continue;
+                            }
 
                             sKey = value.Substring(0, value.IndexOf(' '));
 
