@@ -280,6 +280,9 @@ namespace MelraFen
                         {
                             iEntityId = (int)rdr.GetInt32(0);
                             terminateDate = rdr["Terminate_Date"] as DateTime? ?? default(DateTime);
+                            string flags = (rdr["Medicare_No"] as string ?? "").PadRight(4, 'N');
+                            medicareNo.pessimisticScheduling = flags.Substring(2, 1);
+                            medicareNo.staffing = flags.Substring(3, 1);
                         }
                     }
                 }
@@ -423,7 +426,7 @@ namespace MelraFen
                     sqlupdt = buildSQL(sqlupdt, strFedTaxID, strColnames[19], 20);
                 }
 
-                if (!String.IsNullOrEmpty(strMedicareNo))
+                if (!String.IsNullOrEmpty(strMedicareNo) && strEntityType != "Employee")
                 {
                     sqlupdt = buildSQL(sqlupdt, strMedicareNo, strColnames[20], 20);
                 }
@@ -730,7 +733,7 @@ namespace MelraFen
                                 sqlString.Append("end ");
                                 sqlString.Append("else ");
                                 sqlString.Append("begin ");
-                                sqlString.Append("update Adm_License set License_No = @licenseNo, Start_Date = @StartDate, Modified_Date = getDate() where Cat_Renewal_ID = @CatRenewalID ");
+                                sqlString.Append("update Adm_License set License_No = @licenseNo, Start_Date = @StartDate, Modified_Date = getDate() where Entity_ID = @EntityId and Cat_Renewal_ID = @CatRenewalID and End_Date is null ");
                                 sqlString.Append("select 'update' ");
                                 sqlString.Append("end ");
 
@@ -749,6 +752,7 @@ namespace MelraFen
                         catch (Exception e)
                         {
                             string strErr = e.Message;
+                            strMessage = e.Message;
                         }
                     }
                 }
@@ -761,7 +765,7 @@ namespace MelraFen
                     zenvoriaSystem.systemSettingList.TryGetValue("sEvvScope", out strScopeID);
                     zenvoriaSystem.systemSettingList.TryGetValue("sEvvVendor", out strVendor);
 
-                    if (strEntityType == "Employee" && strScopeID != string.Empty)
+                    if (strEntityType == "Employee" && !string.IsNullOrEmpty(strScopeID))
                     {
                         string sMsgName = string.Empty;
 
@@ -791,6 +795,7 @@ namespace MelraFen
                             Common.ZENVORIADataBase zenvoriaDSDB = new Common.ZENVORIADataBase();
                             zenvoriaDSDB.SQLConnect(ref queueCon, regData.DbConnection, regData.DataBase);
 
+                            using (queueCon)
                             using (cmd = new SqlCommand(sqlString.ToString(), queueCon))
                             {
                                 cmd.Parameters.AddWithValue("@dbName", zenvoriaSystem.dbName);

@@ -29,6 +29,7 @@ namespace MelraFen
             string strBillEditTypes = string.Empty;
             DateTime pdgmDate = new DateTime();
             DateTime finalOnlyDate = new DateTime();
+            bUpdated = false;
 
             // limit field to 30 characters
             if (insEntity.strNameLast.Length > 30)
@@ -124,7 +125,7 @@ namespace MelraFen
             }
             else
             {
-                if (insEntity.strAuthReq.Trim() == "true")
+                if (insEntity.strAuthReq.ToLower().Trim() == "true")
                 {
                     strBillEditTypes = "NYN";
                 }

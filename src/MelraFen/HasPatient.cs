@@ -45,6 +45,7 @@ namespace MelraFen
         /// </summary>
         public string getName(string patCode)
         {
+            patientName = string.Empty;
             sql.Clear();
             sql.Append("select patient_id, name_full from pat_master where patient_code = @patCode");
             using(command = new SqlCommand(sql.ToString(), zenvoriaSystem.sqlDbConnection))
@@ -412,13 +413,14 @@ namespace MelraFen
                         ErrorMsg = "Invalid Institution Start Date";
                     }
                     HasProfile.institutionStartDate1 = hasDate.stripDate(hasDate.dateObject);
+                    startDate = hasDate.dateObject;
                 }
                 else
                 {
                     DateTime defDateTime = DateTime.Today;
                     HasProfile.institutionStartDate1 = hasDate.stripDate(defDateTime);
+                    startDate = defDateTime;
                 }
-                startDate = hasDate.dateObject;
                 HasProfile.institutionStopDate1 = HasProfile.institutionStopDate1.Trim();
                 if (!string.IsNullOrEmpty(HasProfile.institutionStopDate1))
                 {
@@ -428,12 +430,13 @@ namespace MelraFen
                         ErrorMsg = "Invalid Institution Stop Date";
                     }
                     HasProfile.institutionStopDate1 = hasDate.stripDate(hasDate.dateObject);
+                    stopDate = hasDate.dateObject;
                 }
                 else
                 {
                     HasProfile.institutionStopDate1 = "12312099";
+                    stopDate = new DateTime(2099, 12, 31);
                 }
-                stopDate = hasDate.dateObject;
                 if (stopDate <= startDate && !bErrorFound)
                 {
                     ErrorMsg = string.Format("Institution Stop Date {0:MM/dd/yyyy} must be greater than Start Date {1:MM/dd/yyyy}", stopDate, startDate);
@@ -514,12 +517,12 @@ namespace MelraFen
                 ErrorMsg = "Patient MR can not contain imbedded blanks";
             }
 
-            if (!bErrorFound && HasProfile.patientMRNum.Length > 12 && bPrivateDutyFlag)
+            if (!bErrorFound && HasProfile.patientMRNum.Length > 12 && bPrivateDutyFlag && HasProfile.patientMRNum.Contains("-"))
             {
                 // make 12 chars for chart
                 chartNo.Clear();
                 chartNo.AddRange(HasProfile.patientMRNum.Split('-'));
-                HasProfile.patientMRNum = string.Format("{0}-{1}", chartNo[0].Substring(0, 9), chartNo[1]);
+                HasProfile.patientMRNum = string.Format("{0}-{1}", chartNo[0].Substring(0, Math.Min(9, chartNo[0].Length)), chartNo[1]);
             }
 
             // verify med rec num vs length

@@ -32,20 +32,26 @@ namespace MelraFen
             sql.Append("left outer join Adm_Category cat on cat.Category_Code = 'DOCLIC' ");
             sql.AppendFormat("where license.Entity_ID = {0} and license.Cat_Renewal_ID = cat.Category_ID order by license.Start_Date", entity.iEntityId);
             command = new SqlCommand(sql.ToString(), entity.zenvoriaSystem.sqlDbConnection);
-            rdr = command.ExecuteReader();
-            if (rdr.HasRows)
+            try
             {
-                while (rdr.Read())
+                rdr = command.ExecuteReader();
+                if (rdr.HasRows)
                 {
-                    licenseId.Add((rdr["License_ID"] as int?) ?? 0);
-                    docLic.Add((rdr["Category_ID"] as int?) ?? 0);
-                    startDate.Add((rdr["Start_Date"] as DateTime?) ?? new DateTime());
-                    endDate.Add((rdr["End_Date"] as DateTime?) ?? new DateTime());
+                    while (rdr.Read())
+                    {
+                        licenseId.Add((rdr["License_ID"] as int?) ?? 0);
+                        docLic.Add((rdr["Category_ID"] as int?) ?? 0);
+                        startDate.Add((rdr["Start_Date"] as DateTime?) ?? new DateTime());
+                        endDate.Add((rdr["End_Date"] as DateTime?) ?? new DateTime());
+                    }
                 }
+                stopDate = DateTime.Parse(entity.strLicenseStop);
+                endDate.BinarySearch(stopDate);
             }
-            stopDate = DateTime.Parse(entity.strLicenseStop);
-            endDate.BinarySearch(stopDate);
-            Utility.CleanupDataAccess(rdr, command);
+            finally
+            {
+                Utility.CleanupDataAccess(rdr, command);
+            }
             return 1;
         }
     }

@@ -58,6 +58,15 @@ namespace MelraFen.Tests
                 Assert.Equal("Renamed Plan", Field(db, "Name_Last", "Insurance", "HMO1"));
                 Assert.Equal(1, db.Count("Ins_Master"));
                 Assert.Equal(1, db.Count("Ins_Master", "Entity_ID = @p0 and Description = 'Renamed Plan' and Bill_Edit_Types = 'NNN'", entityId));
+
+                // A new insurance takes its auth-required flag in any case; one HasInsMaster updates one entity, then inserts another's row.
+                Import(db, "insurances", "INSURANCE", "<INSURANCE_CODE>HMO2</INSURANCE_CODE><NAME>Second Plan</NAME><AUTH_REQUIRED>True</AUTH_REQUIRED>", true);
+                Assert.Equal(1, db.Count("Ins_Master", "Insurance_Code = 'HMO2' and Bill_Edit_Types = 'NYN'"));
+                db.Exec("insert into Adm_Entity (Entity_Type, Entity_Code, Name_Last, Is_Active) values ('Insurance', 'HMO3', 'Third', 'Y')");
+                var master = new prog::MelraFen.HasInsMaster(db.System.sqlDbConnection);
+                master.Update(new prog::MelraFen.HasEntity { iEntityId = Convert.ToInt32(entityId), strNameLast = "Renamed Plan", strAuthReq = "false" });
+                master.Update(new prog::MelraFen.HasEntity { iEntityId = Convert.ToInt32(Field(db, "Entity_ID", "Insurance", "HMO3")), strEntityCode = "HMO3", strNameLast = "Third", strAuthReq = "false" });
+                Assert.Equal(1, db.Count("Ins_Master", "Insurance_Code = 'HMO3' and Description = 'Third'"));
             }
         }
 
@@ -112,7 +121,7 @@ namespace MelraFen.Tests
         {
             return "<CAREGIVER_CODE>" + code + "</CAREGIVER_CODE><FIRST_NAME>Carla</FIRST_NAME><LAST_NAME>Giver</LAST_NAME><STATE>TX</STATE>"
                 + "<PHONE_NUM>512-555-0101</PHONE_NUM><CELL_PHONE>5125550102</CELL_PHONE><STATUS>A</STATUS>"
-                + "<STATE_IDS><STATE_ID><STATE>TX</STATE><ID>" + stateId + "</ID><ORDER>1</ORDER></STATE_ID></STATE_IDS>";
+                + "<STATE_IDS><STATE_ID><STATE>TX</STATE>" + (stateId == null ? "" : "<ID>" + stateId + "</ID>") + "<ORDER>1</ORDER></STATE_ID></STATE_IDS>";
         }
 
         private static object License(TestDb db, string code)
@@ -126,7 +135,8 @@ namespace MelraFen.Tests
         {
             using (var db = new TestDb())
             {
-                Import(db, "users", "USER", User("2001", "TXM123456"), true);
+                db.Exec("insert into Adm_Category (Category_Type, Category_Code, Is_Active) values ('sex', 'F', 'Y')");
+                Import(db, "users", "USER", User("2001", "TXM123456") + "<USER_GENDER>Female</USER_GENDER>", true);
                 object entityId = Field(db, "Entity_ID", "Employee", "2001");
                 Assert.Equal(1, db.Count("Adm_Entity", "Entity_Type = 'Employee' and Entity_Code = '2001' and Name_Full = 'Giver, Carla' and Is_Active = 'Y'"));
                 Assert.Equal(1, db.Count("Adm_Phone", "Entity_ID = @p0 and Type = 'B' and Phone_No = '512-555-0101'", entityId));
@@ -135,6 +145,25 @@ namespace MelraFen.Tests
                 Assert.Equal("TXM123456", License(db, "2001"));
                 // Medicare_No of an employee holds four flags: contract, terminated, pessimistic scheduling, staffing.
                 Assert.Equal("NNNN", Field(db, "Medicare_No", "Employee", "2001"));
+
+                // Sent again (no gender now), a user keeps the stored gender and flags, and another employee's state ID stays.
+                object female = db.Exec("select Category_ID from Adm_Category where Category_Type = 'sex'");
+                Assert.Equal(female, Field(db, "Sex_ID", "Employee", "2001"));
+                Import(db, "users", "USER", User("2002", "TXM222222"), true);
+                db.Exec("update Adm_Entity set Medicare_No = 'NNYY' where Entity_Code = '2001'");
+                Import(db, "users", "USER", User("2001", "TXM333333"), true);
+                Assert.Equal("TXM333333", License(db, "2001"));
+                Assert.Equal("TXM222222", License(db, "2002"));
+                Assert.Equal("NNYY", Field(db, "Medicare_No", "Employee", "2001"));
+                Assert.Equal(female, Field(db, "Sex_ID", "Employee", "2001"));
+                var entity = new prog::MelraFen.HasEntity { zenvoriaSystem = db.System, strEntityType = "Employee", strEntityCode = "2001", strPayType = "", strMedicareNo = "1234567" };
+                Assert.True(entity.Export(), entity.strMessage);
+
+                // A state ID or birthday license that cannot be saved is reported, not taken as saved.
+                Assert.Contains("@licenseNo", Import(db, "users", "USER", User("2003", null), false).errorMessage);
+                var employee = new prog::MelraFen.Database.Employee { zenvoriaSystem = db.System, iEntityId = Convert.ToInt32(entityId), strGender = "F", strDOB = null };
+                employee.Update_License_DOB();
+                Assert.False(employee.bSuccess);
             }
         }
     }

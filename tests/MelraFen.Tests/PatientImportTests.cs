@@ -106,11 +106,21 @@ namespace MelraFen.Tests
                 AssertRefused(db, "discharge date 11/01/2026 must be after admit date 12/01/2026.", ("DISCHARGE_DATE", "11012026"), ("DISCHARGE_REASON", "DC"));
 
                 // P2 has an active admit P2-01 (and an SSN stored as HAS keeps it): no second admit, no second patient with that SSN.
-                db.Exec("insert into Pat_Master (Patient_Code, Soc_Sec_No, Name_Last) values ('P2', '123-45-6789', 'Existing')");
+                db.Exec("insert into Pat_Master (Patient_Code, Soc_Sec_No, Name_Last, Name_Full) values ('P2', '123-45-6789', 'Existing', 'Existing, Ann')");
                 db.Exec("insert into Pat_Admit (Patient_ID, Sequence, Med_Rec_No, Admit_Date) select Patient_ID, 1, 'P2-01', '2026-10-01' from Pat_Master where Patient_Code = 'P2'");
                 AssertRefused(db, "current admit must be discharged before adding a new one.  Admit# : P2-02", ("PATIENT_CODE", "P2"), ("PATIENT_MR_NUM", "P2-02"));
                 AssertRefused(db, "Another patient exists with the same SS#. Admit#: P1-01 Existing: P2", ("SSN", "123-45-6789"));
                 Assert.Equal(0, db.Count("Pat_Admit", "Med_Rec_No <> 'P2-01'"));
+                var patient = new prog::MelraFen.HasPatient(db.System);
+                Assert.Equal("Existing, Ann", patient.getName("P2"));
+                Assert.Equal("", patient.getName("P9"));
+
+                // An institution stay may stop after it starts, or run on when no stop date is given.
+                db.Exec("insert into Adm_Entity (Entity_Type, Entity_Code, Name_Last, Is_Active) values ('Institute', 'HOSP1', 'Hospital', 'Y')");
+                AssertRefused(db, "Institution Stop Date 12/01/2026 must be greater than Start Date 12/15/2026",
+                    ("INSTITUTION", "HOSP1"), ("INSTITUTION_START_DATE", "12152026"), ("INSTITUTION_STOP_DATE", "12012026"));
+                prog::MelraFen.Exportable rec;
+                Assert.True(db.Import("patients", Patient(("INSTITUTION", "HOSP1"), ("INSTITUTION_START_DATE", "12152026")), out rec), rec.errorMessage);
             }
         }
 

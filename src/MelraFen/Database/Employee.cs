@@ -42,11 +42,14 @@ namespace MelraFen.Database
 
                 query.Clear();
                 query.Append("update Adm_Entity set Sex_ID = @genderId where Entity_ID = @EntityId ");
-                using (cmd = new SqlCommand(query.ToString(), this.zenvoriaSystem.sqlDbConnection))
+                if (iGender != 0)
                 {
-                    cmd.Parameters.AddWithValue("@genderId", iGender);
-                    cmd.Parameters.AddWithValue("@EntityId", this.iEntityId);
-                    this.bSuccess = cmd.ExecuteNonQuery() > 0;
+                    using (cmd = new SqlCommand(query.ToString(), this.zenvoriaSystem.sqlDbConnection))
+                    {
+                        cmd.Parameters.AddWithValue("@genderId", iGender);
+                        cmd.Parameters.AddWithValue("@EntityId", this.iEntityId);
+                        this.bSuccess = cmd.ExecuteNonQuery() > 0;
+                    }
                 }
 
                 query.Clear();
@@ -77,6 +80,7 @@ namespace MelraFen.Database
             }
             catch (Exception ex)
             {
+                this.bSuccess = false;
                 Common.EventLogging.writeEventLog(string.Format("HasEntity.Export.Employee {0}, {1}, {2}", ex.Message, ex.InnerException, ex.StackTrace), 'E', "");
             }
         }
