@@ -72,7 +72,7 @@ namespace MelraFen
 
         public void Add(string msg)
         {
-            if (strPath == "")
+            if (string.IsNullOrEmpty(strPath))
             {
                 throw new Exception("Log Path Not Set");
             }
@@ -178,18 +178,20 @@ namespace MelraFen
             createDir(path);
             lock (thisLock)
             {
-                StreamWriter wrt = new StreamWriter(path + guid.ToString() + ".xml", false);
-                doc.Save(wrt);
-                wrt.Close();
+                using (StreamWriter wrt = new StreamWriter(path + guid.ToString() + ".xml", false))
+                {
+                    doc.Save(wrt);
+                }
             }
         }
 
         public void logXML(System.Xml.XmlDocument doc, string path, string fileName)
         {
             createDir(path + @"XML\");
-            StreamWriter wrt = new StreamWriter(path + @"XML\" + fileName + ".xml", false);
-            doc.Save(wrt);
-            wrt.Close();
+            using (StreamWriter wrt = new StreamWriter(path + @"XML\" + fileName + ".xml", false))
+            {
+                doc.Save(wrt);
+            }
         }
 
         public bool ContainSpecialChars(string myString)
@@ -294,9 +296,9 @@ namespace MelraFen
                             xml += line;
                         }
                     }
+                    File.Delete(path);
                 }
-                catch (Exception) { }
-                File.Delete(path);
+                catch (Exception) { xml = string.Empty; } // kept for the next poll
             }
             return xml;
         }

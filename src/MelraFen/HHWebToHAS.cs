@@ -190,8 +190,10 @@ namespace MelraFen
                 if (threadClass.bShouldRun)
                 {
                     EventLogging.writeEventLog(String.Format("DB: '{0}' Login failed user: '{1}' Sleeping for '{2}'", zenvoriaSystem.dbName, username, reloginInterval / 60000), 'W');
-                    ManualResetEvent mre = new ManualResetEvent(false);
-                    mre.WaitOne(reloginInterval);
+                    using (ManualResetEvent mre = new ManualResetEvent(false))
+                    {
+                        mre.WaitOne(reloginInterval);
+                    }
                 }
             }
         }
@@ -265,13 +267,13 @@ namespace MelraFen
             {
                 EventLogging.writeEventLog("loadData 1 DB: '" + zenvoriaSystem.dbName + "' XML load failed. XML: '" + response + "', Error: '" + e.Message +
                     "' " , 'E');
-                int lastLoc = response.IndexOf("uuid") + 6;
-                int lastSpot = response.Substring(lastLoc, response.Length - lastLoc).IndexOf("'");
-                int beg = response.IndexOf("<HHSOS>") + 7;
+                int lastLoc = Math.Min(response.IndexOf("uuid") + 6, response.Length);
+                int lastSpot = Math.Max(response.Substring(lastLoc, response.Length - lastLoc).IndexOf("'"), 0);
+                int beg = Math.Min(response.IndexOf("<HHSOS>") + 7, response.Length);
                 string temp = response.Substring(beg, response.Length - beg);
                 beg = temp.IndexOf("<");
                 int end = temp.IndexOf(">");  // Locates the root tag of the very first record
-                string root = temp.Substring(beg + 1, end - 3);
+                string root = temp.Substring(beg + 1, Math.Max(end - beg - 1, 0));
                 string uuid = response.Substring(lastLoc, lastSpot);
                 // We don't have the recordtype available right now to update the has web with
                 processedXML.Add(root + "|" + uuid + "|false|XXX|" + e.Message);

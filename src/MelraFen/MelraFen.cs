@@ -118,6 +118,10 @@ namespace MelraFen
             }
             catch (Exception ex)
             {
+                for (int i = 0; i < iAgencyCount; i++)
+                {
+                    connect[i].bShouldRun = false;
+                }
                 EventLogging.writeEventLog("Thread failed: " + ex.Message, 'E');
                 throw new Exception("Thread Launch failed: " + ex);
             }
@@ -271,6 +275,10 @@ namespace MelraFen
                 Common.EventLogging.writeEventLog(event4, 'E', "");
                 Utility.writeLog(serviceLogPath, "MelraFen.log", event4, true);
             }
+            finally
+            {
+                con.Dispose();
+            }
             RunAsciiLogMaint(iDayToRetainXML, agencyList);
             XMLArchiveMaint(iDayToRetainXML, agencyList);
         }
@@ -311,7 +319,7 @@ namespace MelraFen
             List<string> output = new List<string>();
             object locker = new object();
             ZENVORIADataBase zenvoria = new ZENVORIADataBase();
-            if (zenvoria.lastAsciiLogMaintDate.AddDays(14) >= DateTime.Now || zenvoria.lastAsciiLogMaintDate.Year == 1)
+            if (zenvoria.lastAsciiLogMaintDate.AddDays(14) <= DateTime.Now || zenvoria.lastAsciiLogMaintDate.Year == 1)
                 {
                     iDayToRetainXML *= -1;
                     foreach (ZENVORIASystem item in agencyList)
@@ -331,21 +339,23 @@ namespace MelraFen
                                         lock (locker) //keep exclusive with running other stuff but probably not required here
                                         {
                                             output.Clear();
+                                            int iLines = 0;
                                             using (StreamReader sr = new StreamReader(fi.FullName))
                                             {
                                                 while ((sLine = sr.ReadLine()) != null)
                                                 {
+                                                    iLines++;
                                                     if (!string.IsNullOrEmpty(sLine))
                                                     {
-                                                        DateTime.TryParse(sLine.Substring(0, 10), out fromStringDate);//first 10 chars are date in log file write
+                                                        DateTime.TryParse(sLine.Substring(0, Math.Min(10, sLine.Length)), out fromStringDate);//first 10 chars are date in log file write
                                                         if (fromStringDate.Year == 1 || fromStringDate > DateTime.Now.AddDays(iDayToRetainXML))//will include malformed dates
                                                             output.Add(sLine);
                                                     }
                                                 }
                                             }
-                                            if (output.Count < 100)
+                                            if (iLines < 100)
                                             {
-                                                continue;//no reason to tweak
+                                                continue;//no reason to tweak a small file
                                             }
                                             string tmpOutFile = fi.FullName.Replace(".txt", ".new");
                                             using (StreamWriter tmpoutputFile = new StreamWriter(tmpOutFile))
@@ -361,13 +371,13 @@ namespace MelraFen
                                     }
                                     catch (Exception exs)
                                     {
-                                        string msg = exs.Message; //eat it for now
+                                        Utility.writeLog(serviceLogPath, "MelraFen.log", "RunAsciiLogMaint error: " + fi.Name + " " + exs.Message, true);
                                     }
                                 }
                             }
                             catch (Exception ex)
                             {
-                                string msg = ex.Message; //eat it for now
+                                Utility.writeLog(serviceLogPath, "MelraFen.log", "RunAsciiLogMaint error: " + ex.Message, true);
                             }
                             try
                             {
@@ -380,6 +390,7 @@ namespace MelraFen
                         }
                     }
                 }
+            zenvoria.sqlDbConnection?.Dispose();
         }
     }
 
@@ -517,10 +528,10 @@ namespace MelraFen
 
                 //Put the Master EVV Medicaid ID into Claim No for all HHN Eligible Pyrs Only
                 this.sql.Clear();
-                this.sql.Append("update Pat_Insurance set Claim_No = @stateID where Pat_Insurance_ID = ");
+                this.sql.Append("update Pat_Insurance set Claim_No = @stateID where Pat_Insurance_ID in ");
                 this.sql.Append("(select pi.Pat_Insurance_ID ");
                 this.sql.Append("from Pat_Insurance pi ");
-                this.sql.Append("inner join Ins_Master im on pi.Insurance_ID = im.Insurance_ID and im.Is_EVV = 'Y' and (pi.End_Date < getdate() or pi.End_Date is null)");
+                this.sql.Append("inner join Ins_Master im on pi.Insurance_ID = im.Insurance_ID and im.Is_EVV = 'Y' and (pi.End_Date >= getdate() or pi.End_Date is null)");
                 this.sql.Append("where pi.Patient_ID = @patID and pi.Admit_ID = @admitID)");
                 using (cmd = new SqlCommand(this.sql.ToString(), this.profile.zenvoriaSystem.sqlDbConnection))
                 {

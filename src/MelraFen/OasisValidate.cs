@@ -1,6 +1,7 @@
 namespace MelraFen
 {
     using System;
+    using System.IO;
     using System.Net.Sockets;
     using System.Text;
     using System.Xml;
@@ -10,6 +11,7 @@ namespace MelraFen
         public bool ValidateOasis(string assessmentRec, string ifaceFolder, ref string errMsg)
         {
             bool ok = false;
+            TcpClient client = null;
 
             try
             {
@@ -32,7 +34,7 @@ namespace MelraFen
                 el.InnerText = assessmentRec;
                 root.AppendChild(el);
                 xmlReq.AppendChild(root);
-                TcpClient client = new TcpClient(ip, port);
+                client = new TcpClient(ip, port);
                 NetworkStream nwStream = client.GetStream();
                 string test = string.Format("{0:0000}{1}", xmlReq.InnerXml.Length, xmlReq.InnerXml);
                 byte[] request = System.Text.Encoding.ASCII.GetBytes(string.Format("{0:0000}{1}", xmlReq.InnerXml.Length, xmlReq.InnerXml));
@@ -48,8 +50,8 @@ namespace MelraFen
 
 
                 responseData = String.Empty;
-                bytesToRead = new byte[responseLength];
-                bytes = nwStream.Read(bytesToRead, 0, bytesToRead.Length);
+                bytesToRead = new BinaryReader(nwStream).ReadBytes(responseLength); // reads until all have come
+                bytes = bytesToRead.Length;
                 responseData = Encoding.ASCII.GetString(bytesToRead, 0, bytes);
 
 
@@ -89,6 +91,10 @@ namespace MelraFen
             catch (Exception e)
             {
                 errMsg = string.Format("Exception: {0}", e.Message);
+            }
+            finally
+            {
+                client?.Close();
             }
             return ok;
         }

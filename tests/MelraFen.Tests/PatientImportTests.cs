@@ -69,6 +69,12 @@ namespace MelraFen.Tests
                         + "join Ins_Master im on im.Insurance_ID = pi.Insurance_ID", "im.Insurance_Code = 'INS1' and pi.Sequence = 1 and pi.Claim_No = 'TX000123'"));
                 }
                 Assert.Equal(2, db.Count("Sys_ExportLog", "Message_Type = 'Success'"));
+
+                db.Exec("update Pat_Insurance set Claim_No = null, End_Date = @p0", DateTime.Now.AddDays(30)); // coverage still active
+                db.Exec("insert into Pat_Insurance (Patient_ID, Admit_ID, Sequence, Insurance_ID) select Patient_ID, Admit_ID, 2, Insurance_ID from Pat_Insurance");
+                prog::MelraFen.Exportable again;
+                Assert.True(db.Import("patients", Patient(), out again), again.errorMessage);
+                Assert.Equal(2, db.Count("Pat_Insurance", "Claim_No = 'TX000123'")); // each active EVV payer
             }
         }
 

@@ -20,7 +20,7 @@ using Service = prog::MelraFen.MelraFen;
 
 namespace MelraFen.Tests
 {
-    /// <summary>The service's jobs as it joins them: start and stop, one poll cycle, the drop folder, the daily maintenance.</summary>
+    /// <summary>The service's jobs as it joins them: start and stop, one poll cycle, the drop folder, the daily maintenance; the OASIS validation call.</summary>
     public class ServiceTests
     {
         const string Config = @"HKEY_LOCAL_MACHINE\SOFTWARE\HomeCare Accounting Solutions\ZENVORIA\CurrentConfig";
@@ -202,10 +202,15 @@ namespace MelraFen.Tests
             {
                 Configure(db);
                 Clinical(db, web.BaseUrl, "0");
-                string drop = Path.Combine(db.ClinicalFolder, "drop.xml");
-                File.WriteAllText(drop, "<HHSOS><PHYSICIANS>" + string.Format(Physician, "p-uuid-2", "DR02") + "</PHYSICIANS></HHSOS>");
+                string drop = Path.Combine(db.ClinicalFolder, "drop.xml"), cut = Path.Combine(db.ClinicalFolder, "cut.xml");
+                File.WriteAllText(cut, "<HHSOS><PHYSICIANS>"); // a file cut short: refused, the poller goes on
 
-                RunPoller(db, () => WaitFor(() => !File.Exists(drop) && db.Count("Adm_Entity", "Entity_Code = 'DR02'") > 0));
+                RunPoller(db, () =>
+                {
+                    WaitFor(() => !File.Exists(cut));
+                    File.WriteAllText(drop, "<HHSOS><PHYSICIANS>" + string.Format(Physician, "p-uuid-2", "DR02") + "</PHYSICIANS></HHSOS>");
+                    WaitFor(() => !File.Exists(drop) && db.Count("Adm_Entity", "Entity_Code = 'DR02'") > 0);
+                });
 
                 Assert.False(File.Exists(drop), "the dropped file was not deleted");
                 Assert.Equal(1, db.Count("Adm_Entity", "Entity_Type = 'Doctor' and Entity_Code = 'DR02'"));
@@ -220,6 +225,7 @@ namespace MelraFen.Tests
                 Configure(db);
                 Odbc(DataSource, db.DataFolder); // lastAsciiLogMaintDate reads the default database through the DSN without the digits
                 DateTime start = DateTime.Now.AddSeconds(-1);
+                db.Exec("use ZENVORIA insert into Sys_System (Description, Date) values ('dLastLogMaintc#', @p0)", DateTime.Now.AddDays(-15)); // the logs are due again
                 db.Exec("insert into Sys_ExportLog (Message_Type, UUID, Export_Date) values ('Success', 'old', @p0)", DateTime.Now.AddDays(-181));
                 db.Exec("insert into Sys_ExportLog (Message_Type, UUID, Export_Date) values ('Success', 'new', @p0)", DateTime.Now.AddDays(-179));
                 string sos = Path.Combine(db.ClinicalFolder, "SOSTest.txt");
@@ -244,6 +250,37 @@ namespace MelraFen.Tests
                 Assert.False(File.Exists(oldXml), "the old archive file was kept");
                 Assert.True(File.Exists(newXml), "the new archive file was deleted");
                 Assert.InRange(Convert.ToDateTime(db.Exec("use ZENVORIA select Date from Sys_System where Description = 'dLastLogMaintc#'")), start, DateTime.Now);
+            }
+        }
+
+        [Fact]
+        public void OasisValidation()
+        {
+            const string reply = "<Response><ReturnCode>100</ReturnCode></Response>";
+            var listener = new TcpListener(IPAddress.Loopback, 20103);
+            listener.Start();
+            var validator = System.Threading.Tasks.Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (NetworkStream stream = client.GetStream())
+                {
+                    var reader = new BinaryReader(stream);
+                    reader.ReadBytes(int.Parse(Encoding.ASCII.GetString(reader.ReadBytes(4))));
+                    byte[] answer = Encoding.ASCII.GetBytes(reply.Length.ToString("00000") + reply);
+                    stream.Write(answer, 0, 20);
+                    Thread.Sleep(500); // the rest in a later segment
+                    stream.Write(answer, 20, answer.Length - 20);
+                }
+            });
+            try
+            {
+                string errMsg = null;
+                Assert.True(new prog::MelraFen.OasisValidate().ValidateOasis("B1 record", "iface", ref errMsg), errMsg);
+            }
+            finally
+            {
+                validator.Wait(5000);
+                listener.Stop();
             }
         }
 
