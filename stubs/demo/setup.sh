@@ -14,7 +14,7 @@ root="$(cd "$here/../.." && pwd)"
 demo="$(realpath -m "${1:-$root/demo}")"
 port="${DEMO_PORT:-8765}"
 
-data_source="ZenvoriaDemo"   # DefaultDataSource: 9+ characters, not mssqlauth...
+data_source="ZenvoriaDemo"   # DefaultDataSource: not mssqlauth...
 default_db="ZENVORIA"
 agency_db="DEMOAGENCY"
 user_id="demo"

@@ -25,7 +25,7 @@ namespace MelraFen.Tests
     {
         const string Config = @"HKEY_LOCAL_MACHINE\SOFTWARE\HomeCare Accounting Solutions\ZENVORIA\CurrentConfig";
         const string ConnStatus = @"HKEY_LOCAL_MACHINE\SOFTWARE\EvvaVex\ZENVORIA\Preferences\DeVeroConnStatus\"; // spelled as getData writes it
-        const string DataSource = "MelraFenTests"; // DefaultDataSource: 9+ characters, not mssqlauth...
+        const string DataSource = "MelraFenTests"; // DefaultDataSource: not mssqlauth...
         const string Physician = "<PHYSICIAN uuid=\"{0}\" version=\"release2.0\"><HHSOS_ID>1</HHSOS_ID><PHYSICIAN_CODE>{1}</PHYSICIAN_CODE>"
             + "<FIRST_NAME>John</FIRST_NAME><LAST_NAME>Smith</LAST_NAME><STATE>NY</STATE><ZIP_CODE>12207</ZIP_CODE></PHYSICIAN>";
 
