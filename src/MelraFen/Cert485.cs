@@ -166,13 +166,17 @@ namespace MelraFen
                         command.ExecuteNonQuery();
                     }
                 }
+                else
+                {
+                    lastErrorMsg = string.Format("No Patient Order record found for Dx {0}", dxGuid);
+                }
             }
             catch (Exception e)
             {
                 lastErrorMsg = string.Format("Pat_Order_ID failed: " + e.Message);
                 patOrderId = -1;
             }
-            return patOrderId != 0;
+            return patOrderId > 0;
         }
         public int getPatOrderID(int pat_cert_Id, DateTime orderDate)
         {
@@ -260,7 +264,7 @@ namespace MelraFen
             try
             {
                 patCertId = getCertID(strPatientMR, startDate, endDate);
-                if ((retVal = certDateCheck(strPatientCode, strPatientMR, startDate.ToShortDateString(), endDate.ToShortDateString())) && patCertId == 0)
+                if ((retVal = patCertId != -1 && certDateCheck(strPatientCode, strPatientMR, startDate.ToShortDateString(), endDate.ToShortDateString())) && patCertId == 0)
                 {
                     sql.Clear();
                     sql.Append("insert INTO Pat_Cert_Period (Patient_ID, Admit_ID, Start_Date, End_Date, Modified_Date) ");
@@ -395,7 +399,7 @@ namespace MelraFen
             try
             {
                 patCertId = getCertID(strPatientMR, startDate, endDate);
-                if (patCertId > -1)
+                if (patCertId > 0)
                 {
                     sql.Clear();
                     sql.Append("update Pat_Order ");

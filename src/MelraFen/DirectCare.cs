@@ -26,7 +26,7 @@ namespace MelraFen
         private DateTime dt = new DateTime();
         private List<string> chargeCodes = new List<string>();
         private List<string> invalidChargeCodes = new List<string>();
-        private Dictionary<string, string> start_end_Times = new Dictionary<string, string>();
+        private List<KeyValuePair<string, string>> start_end_Times = new List<KeyValuePair<string, string>>();
         private HASVisit hasVisit;
         private VisitNotes visitNotes;  
         private ChargeMaster chargeMaster;
@@ -59,7 +59,7 @@ namespace MelraFen
             }
             visitStartDateTime = dateProvided.Add(dt.TimeOfDay);
             visitEndDateTime = visitStartDateTime.AddMinutes(getIntForTag(doc, "NUMBER_OF_UNITS"));
-            start_end_Times.Add(chargeCodes[0], visitStartDateTime.ToString("MM/dd/yyyy HH:mm") + "|" + visitEndDateTime.ToString("MM/dd/yyyy HH:mm") + "|" + dt.Year.ToString());
+            start_end_Times.Add(new KeyValuePair<string, string>(chargeCodes[0], visitStartDateTime.ToString("MM/dd/yyyy HH:mm") + "|" + visitEndDateTime.ToString("MM/dd/yyyy HH:mm") + "|" + dt.Year.ToString()));
             for (int i = 1; i < doc.GetElementsByTagName("MODALITY").Count+1; i++)
             {
                 chargeCodes.Add(doc.GetElementsByTagName("MODALITY_CODE").Item(i-1).InnerText.Trim());
@@ -81,7 +81,7 @@ namespace MelraFen
                 {
                     serviceEndDate = serviceEndDate.AddDays(1);
                 }
-                start_end_Times.Add(chargeCodes[i], serviceStartDate.ToString("MM/dd/yyyy HH:mm") + "|" + serviceEndDate.ToString("MM/dd/yyyy HH:mm") + "|" + dt.Year.ToString());
+                start_end_Times.Add(new KeyValuePair<string, string>(chargeCodes[i], serviceStartDate.ToString("MM/dd/yyyy HH:mm") + "|" + serviceEndDate.ToString("MM/dd/yyyy HH:mm") + "|" + dt.Year.ToString()));
             }
         
             strHASCodeName = hasPatient.getName(patientAcct);

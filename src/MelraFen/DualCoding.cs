@@ -198,6 +198,7 @@ namespace MelraFen
                     if (!string.IsNullOrEmpty(icd10.Key))
                     {
                         getDiagnosis(icd10.Key, out diagDescription, out diagExpireDate, false);
+                        if (!string.IsNullOrEmpty(strMessage)) return;
                         if (icd10.Value > diagExpireDate || icd10.Value == DateTime.Parse("1899/12/30"))
                         {
                             if (diagExpireDate == DateTime.Parse("1899/12/30")) 
@@ -219,6 +220,7 @@ namespace MelraFen
                     if (!string.IsNullOrEmpty(icd9.Key))
                     {
                         getDiagnosis(icd9.Key, out diagDescription, out diagExpireDate, false);
+                        if (!string.IsNullOrEmpty(strMessage)) return;
                         if (icd9.Value > diagExpireDate || icd9.Value == DateTime.Parse("1899/12/30"))
                         {
                             if (diagExpireDate == DateTime.Parse("1899/12/30"))
@@ -286,6 +288,7 @@ namespace MelraFen
             catch (Exception ex)
             {
                 strMessage = string.Format("DxImport - Dual Coding: 4 Patient Order Note update failed admit {0}: {1}", strPatientMR, ex.Message);
+                return false;
             }
             finally
             {

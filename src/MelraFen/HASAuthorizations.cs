@@ -51,26 +51,29 @@ namespace MelraFen
             HasPatient setPat = new HasPatient(zenvoriaSystem);
 
             string[] authRecord = new string[iFieldCount];
-            authRecord = exportData[0].ToString().Split('|');
+            foreach (object record in exportData)
+            {
+                authRecord = record.ToString().Split('|');
 
-            if (!string.IsNullOrEmpty(authRecord[14]))
-            {
-                if (!chgMaster.isChgValid(authRecord[14], true))
+                if (!string.IsNullOrEmpty(authRecord[14]))
                 {
-                    errMsg = "Charge Code" + authRecord[14] + " is invalid";
+                    if (!chgMaster.isChgValid(authRecord[14], true))
+                    {
+                        errMsg = "Charge Code" + authRecord[14] + " is invalid";
+                    }
                 }
-            }
 
-            if (!string.IsNullOrEmpty(authRecord[13]))
-            {
-                if (!zenvoriaSystem.findCareType(authRecord[13]))
+                if (!string.IsNullOrEmpty(authRecord[13]))
                 {
-                    errMsg = "Modality/Care-Type was not found on file." + authRecord[13] + " is invalid";
+                    if (!zenvoriaSystem.findCareType(authRecord[13]))
+                    {
+                        errMsg = "Modality/Care-Type was not found on file." + authRecord[13] + " is invalid";
+                    }
                 }
-            }
-            if (!setPat.validAdmitId(authRecord[0], authRecord[1]))
-            {
-                errMsg = "Patient " + authRecord[0] + " or MR# " + authRecord[1] + " is invalid";
+                if (!setPat.validAdmitId(authRecord[0], authRecord[1]))
+                {
+                    errMsg = "Patient " + authRecord[0] + " or MR# " + authRecord[1] + " is invalid";
+                }
             }
         }
 

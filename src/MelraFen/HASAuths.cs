@@ -52,9 +52,9 @@ namespace MelraFen
 					string billingCode = getTextForTag(detailDoc, "BILLING_CODE", 0);
 					string authorized = getTextForTag(detailDoc, "AUTHORIZED", 0);
 					string basis = getTextForTag(detailDoc, "BASIS", 0);
-					basis = basis.Substring(0, 1).ToUpper();
+					basis = basis.Substring(0, Math.Min(1, basis.Length)).ToUpper();
 					string period = getTextForTag(detailDoc, "PERIOD", 0);
-					period = period.Substring(0, 1).ToUpper();
+					period = period.Substring(0, Math.Min(1, period.Length)).ToUpper();
 					string duration = getTextForTag(detailDoc, "DURATION", 0);
 					arrayList.Add("|" + detailAction + "|" + discipline + "|" + billingCode + "|" + authorized + "|" + basis + "|" + period + "|" + duration + "|" + detailId);
 				}

@@ -192,7 +192,7 @@ namespace MelraFen
             }
             catch (Exception e)
             {
-                ordersTracking.strMessage = string.Format(string.Format(" Admit {0}: {1} {2} {3}", patientMR, e.Message, e.InnerException, e.StackTrace));
+                ordersTracking.strMessage = string.Format(" Admit {0}: {1} {2} {3}", patientMR, e.Message, e.InnerException, e.StackTrace);
                 Common.EventLogging.writeEventLog("DB: '" + ordersTracking.zenvoriaSystem.dbName + "' SetupDataBase msg: '" + ordersTracking.strMessage + "'", 'E', "");
                 return false;
             }
@@ -255,7 +255,7 @@ namespace MelraFen
                         ordersTracking.strMessage = string.Format("Tracking item: {0} is not a valid document code for Admit#: {1}.",
                             ordersTracking.strTrackingItem,
                             ordersTracking.strPatMR);
-                        return bResult;
+                        return false;
 
                     }
 
@@ -269,7 +269,7 @@ namespace MelraFen
             }
             sql.Clear();
 
-            if (ordersTracking.strTrackingItem == "ORDER" || ordersTracking.strTrackingItem == "VO")
+            if (ordersTracking.strTrackingItem != "485" && ordersTracking.strTrackingItem != "CTI")
             {
                 sql.Append("select po.Pat_Order_ID, pcp.Pat_Cert_ID ");
                 sql.Append("from Pat_Cert_Period pcp ");
@@ -292,7 +292,7 @@ namespace MelraFen
             using (command = new SqlCommand(sql.ToString(), ordersTracking.zenvoriaSystem.sqlDbConnection))
             {
                 command.Parameters.AddWithValue("@patMR", ordersTracking.strPatMR);
-                command.Parameters.AddWithValue("@startDate", Common.Utility.convertDateString(ordersTracking.strCertStart).ToShortDateString());
+                command.Parameters.AddWithValue("@startDate", Common.Utility.convertDateString(ordersTracking.strCertStart));
 
                 using (rdr = command.ExecuteReader())
                 {
@@ -403,7 +403,7 @@ namespace MelraFen
 
         void updateAllDocs(int certId)
         {
-            char updateMe = 'Y';
+            string updateMe = "Y";
             StringBuilder sqlSub = new StringBuilder();
 
             sqlSub.Append("select pd.Received_Date from Pat_Cert_Period pcp inner join Pat_Document pd on pcp.Pat_Cert_ID = pd.Pat_Cert_ID and pcp.Pat_Cert_ID = @certID");
@@ -420,7 +420,7 @@ namespace MelraFen
                         var rDate = (rdr["Received_Date"] as DateTime?).GetValueOrDefault();
                         if (rDate.Year < 1800)
                         {
-                            updateMe = 'N';
+                            updateMe = "N";
                         }
                     }
                 }

@@ -243,19 +243,19 @@ namespace MelraFen
                 if (string.IsNullOrEmpty(hippsCode) &&
                     noHippsNeeded == false)
                 {
-                    lastErrorMsg = string.Format("Assessment Date: {0:MM/dd/yyyy} Missing HIPPS code.", certEndDate);
+                    lastErrorMsg = string.Format("Assessment Date: {0:MM/dd/yyyy} Missing HIPPS code.", assessDate);
                     return false;
                 }
                 if (!string.IsNullOrEmpty(hippsCode) &&
                     noHippsNeeded == false && string.IsNullOrEmpty(claimKey))
                 {
-                    lastErrorMsg = string.Format("Assessment Date: {0:MM/dd/yyyy} Missing ClaimKey.", certEndDate);
+                    lastErrorMsg = string.Format("Assessment Date: {0:MM/dd/yyyy} Missing ClaimKey.", assessDate);
                     return false;
                 }
                 if (!string.IsNullOrEmpty(hippsCode) &&
                     noHippsNeeded == false && string.IsNullOrEmpty(assessment.hippsVersion.Trim()))
                 {
-                    lastErrorMsg = string.Format("Assessment Date: {0:MM/dd/yyyy} Missing HIPPS Version.", certEndDate);
+                    lastErrorMsg = string.Format("Assessment Date: {0:MM/dd/yyyy} Missing HIPPS Version.", assessDate);
                     return false;
                 }
 
@@ -271,11 +271,11 @@ namespace MelraFen
                             {
                                 string valueTaxonomyCode = string.Empty;
 
-                                if (assessment.zenvoriaSystem.getSystemValue("sClinicalHIPPSReq") == "N" && transactionType.Substring(0, 1) == "0")
+                                if (assessment.zenvoriaSystem.getSystemValue("sClinicalHIPPSReq") == "N" && transactionType.StartsWith("0"))
                                     return true;    // we don't care this is a void or delete - let it thru
                                 if (transactionType == "10" || transactionType == "11" || transactionType == "01")
                                 {
-                                    lastErrorMsg = string.Format("Assessment Date: {0:MM/dd/yyyy} HIPPS and ClaimKey are required.", assessment.patientMRNum, certEndDate);
+                                    lastErrorMsg = string.Format("Assessment Date: {0:MM/dd/yyyy} HIPPS and ClaimKey are required.", assessDate);
                                     return false;
                                 }
                             }
@@ -306,7 +306,7 @@ namespace MelraFen
                         }
                     }
                     //if current hipps doesn't match last billed hipps and advanced bill date has populated. Once billed.. cannot re-import hipps that doesn't match.
-                    if (cmInitialBillingDate.Year != 1 && hipps != assessment.hippsCode)
+                    if (cmInitialBillingDate.Year != 1 && hipps != hippsCode)
                     {
                         int rfaId = 0;
 

@@ -132,9 +132,13 @@ namespace System.Data.SqlClient
 
         private static SqlDbType Infer(object value)
         {
-            if (value == null || value is DBNull || value is string || value is char)
+            if (value == null || value is DBNull || value is string)
             {
                 return SqlDbType.NVarChar;
+            }
+            if (value is char)
+            {
+                throw new ArgumentException("The parameter data type of Char is invalid.");
             }
             switch (Type.GetTypeCode(value.GetType()))
             {

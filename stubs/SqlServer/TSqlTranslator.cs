@@ -1065,7 +1065,8 @@ namespace System.Data.SqlClient
                 object value;
                 try
                 {
-                    value = TSqlValues.ToSqlite(p.Value, p.HasExplicitType ? (SqlDbType?)p.SqlDbType : null);
+                    SqlDbType type = p.SqlDbType; // as SqlClient, refuses a value of no SQL type (a char)
+                    value = TSqlValues.ToSqlite(p.Value, p.HasExplicitType ? (SqlDbType?)type : null);
                 }
                 catch (FormatException e)
                 {

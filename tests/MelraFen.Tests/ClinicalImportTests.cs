@@ -115,6 +115,11 @@ namespace MelraFen.Tests
                     + "<DIAGNOSIS_CODE_2>E11.9</DIAGNOSIS_CODE_2><DIAGNOSIS_CODE_2_DATE>20261001</DIAGNOSIS_CODE_2_DATE>" + others + "</ICD_10>"), out message), message);
                 Assert.Equal(Clinic.Note("I10", Clinic.I10) + Clinic.Note("E119", Clinic.E119),
                     db.Exec("select Note from Pat_Order_Note where Box_No = 11 and Pat_Order_ID = (select Pat_Order_ID from Pat_Order where Foreign_ID = 7000)"));
+
+                // An order whose note fails to update is refused, not reported as updated.
+                db.Exec("alter table Pat_Order_Note drop column Modified_Date");
+                Assert.False(db.Import("diagnoses", Dx("dx2", "<PRIMARY_DIAGNOSIS_CODE>I10</PRIMARY_DIAGNOSIS_CODE>").Replace(">10701</DIAGNOSIS_DATA_GUID>", ">7000</DIAGNOSIS_DATA_GUID>"), out message));
+                Assert.StartsWith("Error: Pat_Order_ID failed", db.Outcome("dx2").Single());
             }
         }
 
@@ -126,6 +131,9 @@ namespace MelraFen.Tests
                 string message;
                 Assert.False(db.Import("diagnoses", Dx("dx1", "<PRIMARY_DIAGNOSIS_CODE>I10</PRIMARY_DIAGNOSIS_CODE><DIAGNOSIS_CODE_2>Z99.9</DIAGNOSIS_CODE_2>"), out message));
                 Assert.Equal(new[] { "Error: Diagnosis code Z999 not found. Admit: DEMO1-01 DX not imported" }, db.Outcome("dx1"));
+                // A diagnosis whose plan of care order is not there updates nothing, and says so.
+                Assert.False(db.Import("diagnoses", Dx("dx5", "<PRIMARY_DIAGNOSIS_CODE>I10</PRIMARY_DIAGNOSIS_CODE>"), out message));
+                Assert.Equal(new[] { "Error: No Patient Order record found for Dx 10701" }, db.Outcome("dx5"));
 
                 db.Exec("use ZENVORIA update Adm_Diagnosis set Clinical_Group = null where Diagnosis_Code = 'I10'");
                 Assert.False(db.Import("diagnoses", Dx("dx2", "<PRIMARY_DIAGNOSIS_CODE>I10</PRIMARY_DIAGNOSIS_CODE>"), out message));
@@ -208,6 +216,12 @@ namespace MelraFen.Tests
                 Assert.False(db.Import("authorizations", string.Format(auth, "au2", string.Format(detail, 603).Replace("SN01", "XX99")), out message));
                 Assert.Equal(new[] { "Error: Admit# DEMO1-01 Charge CodeXX99 is invalid" }, db.Outcome("au2"));
                 Assert.Equal(2, File.ReadAllLines(db.ClinicalFolder + "HASAuths.txt").Length);
+
+                // Every detail is checked; a record without an authorization is refused; a detail may leave out its basis and period.
+                Assert.False(db.Import("authorizations", string.Format(auth, "au3", string.Format(detail, 603) + string.Format(detail, 604).Replace("SN01", "XX99")), out message));
+                Assert.False(db.Import("authorizations", string.Format(auth, "au4", "").Replace("<AUTHORIZATION>", "<NOTE>").Replace("</AUTHORIZATION>", "</NOTE>"), out message));
+                Assert.True(db.Import("authorizations", string.Format(auth, "au5", string.Format(detail, 605).Replace("<BASIS>Visits</BASIS><PERIOD>Weekly</PERIOD>", "<BASIS/><PERIOD/>")), out message), message);
+                Assert.Equal(new[] { head.Replace("10  VW9   ", "10    9   ") + "605".PadRight(12) + "au5" }, File.ReadAllLines(db.ClinicalFolder + "HASAuths.txt").Skip(2));
             }
         }
 
@@ -226,10 +240,15 @@ namespace MelraFen.Tests
                 Assert.True(db.Import("notes", Note("n1", "DEMO1-01", Visit), out message), message);
                 Assert.Equal(new[] { "Success: Visit Imported: patient- DEMO1 visit- 10/05/2026 chg- SN01 FK- 11001" }, db.Outcome("n1"));
 
-                Assert.True(db.Import("notes", Note("n2", "DEMO1-01", "<CHARGE_CODE>HHA01</CHARGE_CODE><DATE_OF_SERVICE>10062026</DATE_OF_SERVICE><TIME_OF_SERVICE>0900</TIME_OF_SERVICE>"
+                const string DirectCare = "<CHARGE_CODE>HHA01</CHARGE_CODE><DATE_OF_SERVICE>10062026</DATE_OF_SERVICE><TIME_OF_SERVICE>0900</TIME_OF_SERVICE>"
                     + "<NUMBER_OF_UNITS>120</NUMBER_OF_UNITS><MODALITY><MODALITY_CODE>PC01</MODALITY_CODE><MODALITY_START_TIME>0900</MODALITY_START_TIME><MODALITY_END_TIME>1000</MODALITY_END_TIME></MODALITY>"
-                    + "<MODALITY><MODALITY_CODE>HM01</MODALITY_CODE><MODALITY_START_TIME>1000</MODALITY_START_TIME><MODALITY_END_TIME>1100</MODALITY_END_TIME></MODALITY>"), out message), message);
+                    + "<MODALITY><MODALITY_CODE>HM01</MODALITY_CODE><MODALITY_START_TIME>1000</MODALITY_START_TIME><MODALITY_END_TIME>1100</MODALITY_END_TIME></MODALITY>";
+                Assert.True(db.Import("notes", Note("n2", "DEMO1-01", DirectCare), out message), message);
                 Assert.Equal(new[] { "Success: DirectCare Visit Imported: patient- DEMO1 visit- 10/06/2026 FK- 11001" }, db.Outcome("n2"));
+                // A modality code may come twice; each of its times is checked.
+                Assert.True(db.Import("notes", Note("n4", "DEMO1-01", DirectCare.Replace("HM01", "PC01")), out message), message);
+                Assert.False(db.Import("notes", Note("n5", "DEMO1-01", DirectCare.Replace("HM01", "PC01").Replace(">1000</MODALITY_END", ">1200</MODALITY_END")), out message));
+                Assert.StartsWith("Modality code: PC01 has a start/end time outside of visit start/end", message);
 
                 Assert.False(db.Import("notes", Note("n3", "DEMO1-09", Visit), out message));
                 Assert.Equal("Matching patient or MR not found Admit# DEMO1-09", message);

@@ -112,6 +112,12 @@ namespace MelraFen.Tests
                 string noSubmitter = Verify(db, a => a.submitterID = "");
                 Assert.True(noSubmitter != "" && noSubmitter != "(refused without a message)", "no OASIS_SUBMITTER: refused with a message, got: " + noSubmitter);
 
+                // Before 2020 a billed RAP's HIPPS code may come again, spaces and all.
+                db.Exec(@"insert into Pat_Assessment (Patient_ID, Admit_ID, Pat_Cert_ID, Foreign_ID, Reason_For_Assess, Hipps_Code, Validation_Status)
+                    select Patient_ID, Admit_ID, Pat_Cert_ID, 10801, 1, '1AFKS', 'V' from Pat_Cert_Period update Pat_Cert_Period set Initial_Bill_Date = '2026-10-05'");
+                Assert.Equal("", Verify(db, a => { a.m0090 = "10022019"; a.hippsCode = "1AFKS "; }));
+                Assert.StartsWith("RAP was billed with hipps 1AFKS current hipps 2BFKS", Verify(db, a => { a.m0090 = "10022019"; a.hippsCode = "2BFKS"; }));
+
                 db.Exec("insert into Pat_Assessment (Foreign_ID, Validation_Status) values (10801, 'A')");
                 Assert.Equal("assess date: 10/02/2026 OASIS not imported as it has been Accepted by the state", Verify(db, a => { }));
             }
@@ -138,6 +144,17 @@ namespace MelraFen.Tests
                 Assert.Equal("Matching cert or order not found for Cert Start: 10/02/2026 or Order Start: 10/04/2026", order.strMessage);
                 Assert.False(verify("XYZ", "10012026"));
                 Assert.Equal("Tracking item: XYZ is not a valid document code for Admit#: DEMO1-01.", order.strMessage);
+                Assert.True(verify("CO", "10012026"), order.strMessage);
+
+                // The same instance refuses a bad item after a good one.
+                var orders = new HasOrders(order);
+                order.strTrackingItem = "ORDER";
+                Assert.True(orders.verify(), order.strMessage);
+                order.strTrackingItem = "XYZ";
+                Assert.False(orders.verify());
+
+                // The 485 order of a cert that is not there is not updated.
+                Assert.False(new Cert485(db.System).update485("DEMO1", "DEMO1-01", new DateTime(2026, 10, 2), new DateTime(2026, 11, 29), 1, "Y", "Y"));
             }
         }
     }
