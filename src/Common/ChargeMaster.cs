@@ -118,8 +118,8 @@ namespace Common
         /// </summary>
         public bool checkChargeId(string chgId)
         {
-            int num = 0;
-            bool flag = false;
+            int chargeId = 0;
+            bool exists = false;
             try
             {
                 StringBuilder stringBuilder = new StringBuilder();
@@ -132,12 +132,12 @@ namespace Common
                 {
                     while (rdr.Read())
                     {
-                        num = (rdr["Charge_ID"] as int? ?? default(int));
+                        chargeId = (rdr["Charge_ID"] as int? ?? default(int));
                     }
                 }
-                if (num > 0)
+                if (chargeId > 0)
                 {
-                    flag = true;
+                    exists = true;
                 }
             }
             catch (Exception exception)
@@ -148,7 +148,7 @@ namespace Common
             {
                 Utility.CleanupDataAccess(rdr, cmd);
             }
-            return flag;
+            return exists;
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace Common
         /// </summary>
         public bool isChgValid(string chgCode, bool bVerified = true)
         {
-            bool flag = false;
+            bool isValid = false;
             sql.Clear();
             // insert new Other priced chg or verify existing chg for auto chg posting
             if (!bVerified && string.IsNullOrEmpty(chgCode))
@@ -177,15 +177,15 @@ namespace Common
                     cmd.Parameters.AddWithValue("@active", "Y");
                     cmd.Parameters.AddWithValue("@billable", "N");
                     cmd.Parameters.AddWithValue("@modifiedUser", Utility.getWindowsUserId());
-                    // 1000 * 10000 ticks of 100 ns is one second, so the stored time has its
+                    // Truncating to one second's ticks means the stored time has its
                     // fractional seconds dropped.
-                    cmd.Parameters.AddWithValue("@modifiedDate", DateTime.Now.Truncate(1000 * 10000));
+                    cmd.Parameters.AddWithValue("@modifiedDate", DateTime.Now.Truncate(TimeSpan.TicksPerSecond));
                     using (rdr = cmd.ExecuteReader())
                     {
                         // Set as soon as the batch executes, whichever of the select or insert
                         // branches ran. An error in either branch throws out of the method
                         // instead.
-                        flag = true;
+                        isValid = true;
                     }
                 }
 
@@ -198,12 +198,12 @@ namespace Common
                     cmd.Parameters.AddWithValue("@chargeCode", chgCode);
                     using (rdr = cmd.ExecuteReader())
                     {
-                        flag = rdr.HasRows;
+                        isValid = rdr.HasRows;
                     }
 
                 }
             }
-            return flag;
+            return isValid;
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace Common
         }
 
         // assures there are 2 digit months & days
-        public static DateTime dateToString(this DateTime date, string dateString)
+        public static DateTime stringToDate(this DateTime date, string dateString)
         {
             string dateFrmt = string.Empty;
             DateTime holdingDate = default(DateTime);

@@ -129,20 +129,20 @@ namespace Common
         /// </summary>
         protected bool saveXML(string path = "")
         {
-            string n, destFileName;
-            n = this.GetType().ToString();
-            fName = n.Replace("EvvaVex.", "");
+            string typeName, destFolder;
+            typeName = this.GetType().ToString();
+            fName = typeName.Replace("EvvaVex.", "");
             DateTime dt = DateTime.Now;
             archiveName = string.Format("{0}{1}{2:00}{3:00}{4:00}{5:00}{6:00}.xml", fName, dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second);
             if (string.IsNullOrEmpty(path))
             {
-                destFileName = IfaceFolder + "archive\\Uploads\\";
+                destFolder = IfaceFolder + "archive\\Uploads\\";
             }
             else
             {
-                destFileName = path;
+                destFolder = path;
             }
-            destFile = System.IO.Path.Combine(destFileName, archiveName);
+            destFile = System.IO.Path.Combine(destFolder, archiveName);
             outputFileName = string.Format("{0}.Xml", fName);
             sourceFile = System.IO.Path.Combine(IfaceFolder, outputFileName);
             try

@@ -17,7 +17,7 @@ namespace Common {
         protected readonly RegistryKey regZENVORIAPath;
         protected readonly RegistryKey regODBCPath;
 
-        private string temp;
+        private string connString;
 
         public RegistryData() {
             if (!Assembly.GetExecutingAssembly().CodeBase.Contains("(x86)")) {
@@ -78,14 +78,14 @@ namespace Common {
             lock (_filelockStatic) {
                 var dsValue = tmp.GetValue("Server", "No match Found - Server").ToString();
 
-                temp = "MultipleActiveResultSets=True;";
+                connString = "MultipleActiveResultSets=True;";
                 if (dsName.ToLower().StartsWith("mssqlauth")) {
-                    temp += string.Format("data source={0};persist security info=True;User ID={1};Password={2};", dsValue, Utility.getWindowsUserId(), Utility.EncodeDecode(readReg("SQLPassword2")));
+                    connString += string.Format("data source={0};persist security info=True;User ID={1};Password={2};", dsValue, Utility.getWindowsUserId(), Utility.EncodeDecode(readReg("SQLPassword2")));
                 } else {
-                    temp += string.Format("Trusted_Connection=yes;integrated security=SSPI;data source={0};", dsValue);
+                    connString += string.Format("Trusted_Connection=yes;integrated security=SSPI;data source={0};", dsValue);
                 }
 
-                return temp;
+                return connString;
             }
         }
 

@@ -31,43 +31,43 @@ namespace Common {
         }
 
         public static string getTimeZoneInfo(string timezoneId, System.DateTime agencyTime) {
-            System.DateTime currentTimezone = default;
+            System.DateTime utcTime = default;
 
             switch (timezoneId) {
                 case "US/Eastern":
                 case "America/New_York":
-                    currentTimezone = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time"), TimeZoneInfo.Utc);
+                    utcTime = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time"), TimeZoneInfo.Utc);
                     break;
                 case "US/Central":
                 case "America/Chicago":
-                    currentTimezone = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time"), TimeZoneInfo.Utc);
+                    utcTime = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time"), TimeZoneInfo.Utc);
                     break;
                 case "US/Mountain":
                 case "America/Denver":
-                    currentTimezone = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Mountain Standard Time"), TimeZoneInfo.Utc);
+                    utcTime = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Mountain Standard Time"), TimeZoneInfo.Utc);
                     break;
                 case "US/Arizona":
                 case "America/Phoenix":
-                    currentTimezone = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("US Mountain Standard Time"), TimeZoneInfo.Utc);
+                    utcTime = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("US Mountain Standard Time"), TimeZoneInfo.Utc);
                     break;
                 case "US/Pacific":
                 case "America/Los_Angeles":
-                    currentTimezone = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time"), TimeZoneInfo.Utc);
+                    utcTime = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Pacific Standard Time"), TimeZoneInfo.Utc);
                     break;
                 case "US/Alaskan":
                 case "America/Anchorage":
-                    currentTimezone = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Alaskan Standard Time"), TimeZoneInfo.Utc);
+                    utcTime = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Alaskan Standard Time"), TimeZoneInfo.Utc);
                     break;
                 case "America/Honolulu":
                 case "US/Hawaiian":
-                    currentTimezone = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Hawaiian Standard Time"), TimeZoneInfo.Utc);
+                    utcTime = TimeZoneInfo.ConvertTime(agencyTime, TimeZoneInfo.FindSystemTimeZoneById("Hawaiian Standard Time"), TimeZoneInfo.Utc);
                     break;
                 default:
-                    currentTimezone = default;
+                    utcTime = default;
                     break;
             }
 
-            return currentTimezone.Year != 1 ? $"{new DateTimeOffset(currentTimezone):yyyy-MM-ddTHH:mm:ss.fffK}" : string.Empty;
+            return utcTime.Year != 1 ? $"{new DateTimeOffset(utcTime):yyyy-MM-ddTHH:mm:ss.fffK}" : string.Empty;
         }
 
         public static string convertUTCtoAgencyLocal(string timezoneId, string utcTimeString) {

@@ -566,8 +566,7 @@ namespace Common
             {
                 if (!DateTime.TryParse(dateString, out validDate))
                 {
-                    DateTime SqlDatetimeMin = new DateTime(); 
-                    return SqlDatetimeMin;
+                    return new DateTime();
                 }
             }
             return validDate;
@@ -814,7 +813,7 @@ namespace Common
         {
             lock (_filelockStatic)
             {
-                string userId = WindowsIdentity.GetCurrent().Name.ToString(); ;
+                string userId = WindowsIdentity.GetCurrent().Name;
                 return userId.Substring(userId.LastIndexOf('\\') + 1);
             }
         }
@@ -994,7 +993,7 @@ namespace Common
 
                 string sql = string.Format(@"SELECT Count(*) AS Count FROM Information_Schema.Columns WHERE Table_Name = @table AND Column_Name = @column ");
 
-                using (SqlCommand sqlCmd = new SqlCommand(sql.ToString(), sqlConnect))
+                using (SqlCommand sqlCmd = new SqlCommand(sql, sqlConnect))
                 {
                     sqlCmd.Parameters.AddWithValue("@table", table);
                     sqlCmd.Parameters.AddWithValue("@column", column);

@@ -58,7 +58,7 @@ namespace Common
 
                     while (rdr.Read())
                     {
-                        lastDate = (DateTime)(rdr["Date"] as DateTime?).GetValueOrDefault();
+                        lastDate = (rdr["Date"] as DateTime?).GetValueOrDefault();
                     }
                 }
                 catch (Exception exception)
@@ -221,15 +221,15 @@ namespace Common
 
                 try
                 {
-                    bool beta = true;
+                    bool notBeta = true;
                     if (Process.GetCurrentProcess().ProcessName.Contains("Beta"))
                     {
-                        beta = false;
+                        notBeta = false;
                     }
 
                     if (Utility.IsColumnValid("Sys_Company", "CSrv_Beta", defaultSqlDbConnection))
                     {
-                        if (beta == true)
+                        if (notBeta == true)
                         {
                             query = "select [DataBase], DataSource FROM Sys_Company where (CSrv_Beta <> 'Y' or CSrv_Beta is null) and DataSource = @dataSource";
                         }

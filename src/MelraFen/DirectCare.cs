@@ -50,7 +50,7 @@ namespace MelraFen
             patientMRNum = getTextForTag(doc, "PATIENT_MR_NUM_ADMIT");
             employeeId = getTextForTag(doc, "EMPLOYEE_ID");
             foreignKey  = getTextForTag(doc, "HHSOS_ID");
-            dateProvided = DateTimeEx.dateToString(DateTime.Now, getTextForTag(doc, "DATE_OF_SERVICE"));
+            dateProvided = DateTimeEx.stringToDate(DateTime.Now, getTextForTag(doc, "DATE_OF_SERVICE"));
             chargeCodes.Add(getTextForTag(doc, "CHARGE_CODE"));
             if(!DateTime.TryParseExact(getTextForTag(doc, "TIME_OF_SERVICE"), "HHmm", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
             {

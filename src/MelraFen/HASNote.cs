@@ -32,7 +32,7 @@ namespace MelraFen
             employeeId = getTextForTag(doc, "EMPLOYEE_ID");
             chargeCode = getTextForTag(doc, "CHARGE_CODE");
             foreignKey = getTextForTag(doc, "HHSOS_ID");
-            dateProvided = DateTimeEx.dateToString(DateTime.Now, getTextForTag(doc, "DATE_OF_SERVICE"));
+            dateProvided = DateTimeEx.stringToDate(DateTime.Now, getTextForTag(doc, "DATE_OF_SERVICE"));
             strHASCodeName = hasPatient.getName(patientAcct);
         }
 
