@@ -278,7 +278,7 @@ namespace MelraFen
                         iEntityId = 0;
                         while (rdr.Read())
                         {
-                            iEntityId = (int)rdr.GetInt32(0);
+                            iEntityId = rdr.GetInt32(0);
                             terminateDate = rdr["Terminate_Date"] as DateTime? ?? default(DateTime);
                             string flags = (rdr["Medicare_No"] as string ?? "").PadRight(4, 'N');
                             medicareNo.pessimisticScheduling = flags.Substring(2, 1);
@@ -597,7 +597,7 @@ namespace MelraFen
 
                     if (strIsActive == "N")
                     {
-                        medicareNo.terminated = "Y"; ;
+                        medicareNo.terminated = "Y";
                     }
                     else
                     {
@@ -915,7 +915,7 @@ namespace MelraFen
         {
             iEntityId = 0;
             string sql = "select entity_id from Adm_Entity where foreign_ID = @fKey";
-            using (cmd = new SqlCommand(sql.ToString(), zenvoriaSystem.sqlDbConnection))
+            using (cmd = new SqlCommand(sql, zenvoriaSystem.sqlDbConnection))
             {
                 cmd.Parameters.AddWithValue("@fKey", foreignID);
 

@@ -197,7 +197,7 @@ namespace MelraFen
         /// </summary>
         public string checkDupSSNo(string ssno, string patCode)
         {
-            string tmpCode = string.Empty;
+            string dupPatCode = string.Empty;
 
             Utilities utils = new Utilities();
             utils.FormatSSNo(ref ssno);
@@ -211,11 +211,11 @@ namespace MelraFen
                 {
                     while (reader.Read())
                     {
-                        tmpCode = (reader["Patient_Code"] as string) ?? "";
+                        dupPatCode = (reader["Patient_Code"] as string) ?? "";
                     }
                 }
             }
-            return tmpCode;
+            return dupPatCode;
         }
 
         /// <summary>
@@ -381,13 +381,13 @@ namespace MelraFen
                 {
                     ErrorMsg = string.Format("discharge date found but discharge reason is missing or inactive.");
                 }
-                DateTime day2;
-                DateTime day2b;
-                Utility.convertDeVeroDate(HasProfile.dischargeDate, out day2b);
-                Utility.convertDeVeroDate(HasProfile.admitDate, out day2);
-                if (!bErrorFound && day2b < day2)
+                DateTime admitDay;
+                DateTime dischargeDay;
+                Utility.convertDeVeroDate(HasProfile.dischargeDate, out dischargeDay);
+                Utility.convertDeVeroDate(HasProfile.admitDate, out admitDay);
+                if (!bErrorFound && dischargeDay < admitDay)
                 {
-                    ErrorMsg = string.Format("discharge date {0:MM/dd/yyyy} must be after admit date {1:MM/dd/yyyy}.", day2b, day2);
+                    ErrorMsg = string.Format("discharge date {0:MM/dd/yyyy} must be after admit date {1:MM/dd/yyyy}.", dischargeDay, admitDay);
                 }
             }
             #endregion

@@ -32,7 +32,7 @@ namespace MelraFen
         public int FacilityId;
         public DateTime CreateDate;
         public string CreateUser = string.Empty;
-        public DateTime Modifie_Date;
+        public DateTime Modified_Date;
         public string ModifiedUser = string.Empty;
         public int ForeignId;
         public DateTime Benefit_Date;
