@@ -148,7 +148,7 @@ namespace MelraFen
                     sql.Clear();
                     foreach (KeyValuePair<string, string> item in dxNoteList)
                     {
-                        noteData.AppendFormat("{0}{1}\n", item.Key.PadRight(10), (Utility.SafeDBString(item.Value.Substring(0, item.Value.Length - 1).PadRight(46).ToString().Substring(0, 46))));
+                        noteData.AppendFormat("{0}{1}\n", item.Key.PadRight(10), (Utility.SafeDBString(item.Value.Substring(0, item.Value.Length - 1).PadRight(46).Substring(0, 46))));
                     }
 
                     sql.Append("IF EXISTS ( SELECT Pat_Order_Note_ID FROM Pat_Order_Note where Pat_Order_Note_ID = @patOrderNoteId) ");
@@ -364,7 +364,7 @@ namespace MelraFen
                 sql.Clear();
                 foreach (KeyValuePair<string, string> item in dxIdList)
                 {
-                    noteData.AppendFormat("{0}{1}\n", item.Key.PadRight(10), (Utility.SafeDBString(item.Value.Substring(0, item.Value.Length - 1).PadRight(46).ToString().Substring(0, 46))));
+                    noteData.AppendFormat("{0}{1}\n", item.Key.PadRight(10), (Utility.SafeDBString(item.Value.Substring(0, item.Value.Length - 1).PadRight(46).Substring(0, 46))));
                 }
 
                 sql.Append("IF EXISTS ( SELECT Pat_Order_Note_ID FROM Pat_Order_Note where Pat_Order_ID = @patOrderId and Box_No = 11  ) ");

@@ -63,9 +63,9 @@ namespace MelraFen
 
             Int32 medRecNum = getIntForTag(doc, "PATIENT_CHART_NUMBER");
             strPatientMR = String.Format("{0}-{1:00}", getTextForTag(doc, "PATIENT_MR_NUMBER"), medRecNum);
-            startDate = getDateForTag(doc, "PERIOD_START_DATE", 1, 0);
-            endDate = getDateForTag(doc, "PERIOD_END_DATE", 1, 0);
-            effectiveDate = getDateForTag(doc, "EFFECTIVE_DATE", 0, 0);
+            startDate = getDateForTag(doc, "PERIOD_START_DATE", Common.Utility.dateFormat.YYYYMMDD, 0);
+            endDate = getDateForTag(doc, "PERIOD_END_DATE", Common.Utility.dateFormat.YYYYMMDD, 0);
+            effectiveDate = getDateForTag(doc, "EFFECTIVE_DATE", Common.Utility.dateFormat.MMDDYYYY, 0);
             strDoctorCode = getTextForTag(doc, "PHYSICIAN_CODE");
             dxGuid = getTextForTag(doc, "DIAGNOSIS_DATA_GUID");
             RFA = getIntForTag(doc, "OASIS_REASON");
@@ -85,7 +85,7 @@ namespace MelraFen
             String diagnosisCode;
             if (!String.IsNullOrEmpty(getTextForTag(doc, "PRIMARY_DIAGNOSIS_CODE").Replace(".", "")))
             {
-                dxList[getTextForTag(doc, "PRIMARY_DIAGNOSIS_CODE").Replace(".", "")] = getDateForTag(doc, "PRIMARY_DIAGNOSIS_CODE_DATE", 1, 0);
+                dxList[getTextForTag(doc, "PRIMARY_DIAGNOSIS_CODE").Replace(".", "")] = getDateForTag(doc, "PRIMARY_DIAGNOSIS_CODE_DATE", Common.Utility.dateFormat.YYYYMMDD, 0);
             }
             else
             {
@@ -100,15 +100,15 @@ namespace MelraFen
 
                 if (dxList.ContainsKey(getTextForTag(doc, diagnosisCode).Replace(".", "")))
                 {
-                    XmlNode x = doc.SelectSingleNode("/DIAGNOSIS_DATA/" + diagnosisCode);
-                    if (x != null)
+                    XmlNode dxNode = doc.SelectSingleNode("/DIAGNOSIS_DATA/" + diagnosisCode);
+                    if (dxNode != null)
                     {
-                        x.InnerText = "";
-                        x = doc.SelectSingleNode("/DIAGNOSIS_DATA/" + diagnosisCodeDate);
-                        x.InnerText = "";
+                        dxNode.InnerText = "";
+                        dxNode = doc.SelectSingleNode("/DIAGNOSIS_DATA/" + diagnosisCodeDate);
+                        dxNode.InnerText = "";
                     }
                 }
-                dxList[getTextForTag(doc, diagnosisCode).Replace(".", "")] = getDateForTag(doc, diagnosisCodeDate, 1, 0);
+                dxList[getTextForTag(doc, diagnosisCode).Replace(".", "")] = getDateForTag(doc, diagnosisCodeDate, Common.Utility.dateFormat.YYYYMMDD, 0);
             }
         }
         //-------------------------------------------------------------------------------
@@ -287,7 +287,7 @@ namespace MelraFen
                         while (rdr.Read())
                         {
                             dxCode = (rdr["Diagnosis_Code"] as string ?? string.Empty).Trim();
-                            OrderNo = (int)(rdr["Order_No"] as int? ?? 0);
+                            OrderNo = rdr["Order_No"] as int? ?? 0;
                         }
                         success = rdr.HasRows;
                     }
@@ -343,8 +343,8 @@ namespace MelraFen
                         while (rdr.Read())
                         {
                             description = (rdr["Description"] as string ?? string.Empty).Trim();
-                            expireDate = (DateTime)(rdr["Expire_Date"] as DateTime? ?? DateTime.MinValue);
-                            dxId = (int)(rdr["Diagnosis_ID"] as int? ?? 0);
+                            expireDate = rdr["Expire_Date"] as DateTime? ?? DateTime.MinValue;
+                            dxId = rdr["Diagnosis_ID"] as int? ?? 0;
                         }
                         success = rdr.HasRows;
                     }
@@ -409,9 +409,9 @@ namespace MelraFen
                     {
                         while (rdr.Read())
                         {
-                            dxId = (int)(rdr["Diagnosis_ID"] as int? ?? 0);
+                            dxId = rdr["Diagnosis_ID"] as int? ?? 0;
                             description = (rdr["Description"] as string ?? string.Empty).Trim();
-                            expireDate = (DateTime)(rdr["Expire_Date"] as DateTime? ?? DateTime.MinValue);
+                            expireDate = rdr["Expire_Date"] as DateTime? ?? DateTime.MinValue;
                             Is_PPS = (rdr["Is_PPS"] as string ?? string.Empty).Trim();
                             PPS_Type = (rdr["PPS_Type"] as string ?? string.Empty).Trim();
                             Clinical_Group = (rdr["Clinical_Group"] as string ?? string.Empty).Trim();

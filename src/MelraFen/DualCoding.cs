@@ -115,54 +115,54 @@ namespace MelraFen
             strUUID = xmlSOS.strUUID;
             int iUniqueKey = getIntForTag(doc, "DIAGNOSIS_DATA_GUID");
             strPatientCode = getTextForTag(doc, "PATIENT_CODE");
-            string patientName = getTextForTag(doc, "PATIENT_MR_NUMBER");
-            startDate = getDateForTag(doc, "PERIOD_START_DATE", 1);
-            endDate = getDateForTag(doc, "PERIOD_END_DATE", 1);
+            string patientMRNumber = getTextForTag(doc, "PATIENT_MR_NUMBER");
+            startDate = getDateForTag(doc, "PERIOD_START_DATE", Utility.dateFormat.YYYYMMDD);
+            endDate = getDateForTag(doc, "PERIOD_END_DATE", Utility.dateFormat.YYYYMMDD);
             int patChartNbr = getIntForTag(doc, "PATIENT_CHART_NUMBER");
             strPatientMR = string.Format("{0}-{1:00}", strPatientCode, patChartNbr);
 
             foreach (XmlNode node in doc.SelectNodes("/DIAGNOSIS_DATA/ICD_10"))
             {
-                icd10DxList[node["PRIMARY_DIAGNOSIS_CODE"].InnerText.Replace(".","")] = getDateForTag(node, "PRIMARY_DIAGNOSIS_CODE_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_2"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_2_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_3"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_3_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_4"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_4_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_5"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_5_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_6"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_6_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_7"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_7_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_8"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_8_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_9"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_9_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_10"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_10_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_11"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_11_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_12"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_12_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_13"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_13_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_14"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_14_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_15"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_15_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_16"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_16_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_17"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_17_DATE", 1);
-                icd10DxList[node["DIAGNOSIS_CODE_18"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_18_DATE", 1);
+                icd10DxList[node["PRIMARY_DIAGNOSIS_CODE"].InnerText.Replace(".","")] = getDateForTag(node, "PRIMARY_DIAGNOSIS_CODE_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_2"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_2_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_3"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_3_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_4"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_4_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_5"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_5_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_6"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_6_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_7"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_7_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_8"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_8_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_9"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_9_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_10"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_10_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_11"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_11_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_12"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_12_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_13"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_13_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_14"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_14_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_15"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_15_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_16"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_16_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_17"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_17_DATE", Utility.dateFormat.YYYYMMDD);
+                icd10DxList[node["DIAGNOSIS_CODE_18"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_18_DATE", Utility.dateFormat.YYYYMMDD);
             }
 
             foreach (XmlNode node in doc.SelectNodes("/DIAGNOSIS_DATA/ICD_9"))
             {
-                icd9DxList[node["PRIMARY_DIAGNOSIS_CODE"].InnerText.Replace(".","")] = getDateForTag(node, "PRIMARY_DIAGNOSIS_CODE_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_2"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_2_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_3"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_3_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_4"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_4_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_5"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_5_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_6"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_6_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_7"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_7_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_8"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_8_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_9"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_9_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_10"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_10_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_11"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_11_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_12"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_12_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_13"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_13_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_14"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_14_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_15"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_15_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_16"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_16_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_17"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_17_DATE", 1);
-                icd9DxList[node["DIAGNOSIS_CODE_18"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_18_DATE", 1);
+                icd9DxList[node["PRIMARY_DIAGNOSIS_CODE"].InnerText.Replace(".","")] = getDateForTag(node, "PRIMARY_DIAGNOSIS_CODE_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_2"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_2_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_3"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_3_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_4"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_4_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_5"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_5_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_6"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_6_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_7"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_7_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_8"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_8_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_9"].InnerText.Replace(".","")] = getDateForTag(node, "DIAGNOSIS_CODE_9_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_10"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_10_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_11"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_11_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_12"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_12_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_13"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_13_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_14"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_14_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_15"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_15_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_16"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_16_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_17"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_17_DATE", Utility.dateFormat.YYYYMMDD);
+                icd9DxList[node["DIAGNOSIS_CODE_18"].InnerText.Replace(".", "")] = getDateForTag(node, "DIAGNOSIS_CODE_18_DATE", Utility.dateFormat.YYYYMMDD);
             }
         }
         public override void validate()
@@ -259,11 +259,11 @@ namespace MelraFen
                 {
                     if (kvp.Value.Substring(kvp.Value.Length - 1) == "A")
                     {
-                        icd10Notes.Append(String.Format("{0}{1}\n", kvp.Key.PadRight(10), kvp.Value.Substring(0, kvp.Value.Length - 1).PadRight(46).ToString().Substring(0, 46)));
+                        icd10Notes.Append(String.Format("{0}{1}\n", kvp.Key.PadRight(10), kvp.Value.Substring(0, kvp.Value.Length - 1).PadRight(46).Substring(0, 46)));
                     }
                     else
                     {
-                        icd9Notes.Append(String.Format("{0}{1}\n", kvp.Key.PadRight(10), kvp.Value.Substring(0, kvp.Value.Length - 1).PadRight(46).ToString().Substring(0, 46)));
+                        icd9Notes.Append(String.Format("{0}{1}\n", kvp.Key.PadRight(10), kvp.Value.Substring(0, kvp.Value.Length - 1).PadRight(46).Substring(0, 46)));
                     }
                 }
                 if (startDate < dateCompare)

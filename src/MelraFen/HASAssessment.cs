@@ -138,7 +138,7 @@ namespace MelraFen
                 return;
             }
             char pRepChar = ' ';
-            int num = 5136;
+            int exportStringLen = 5136;
             int acctLen = 12;
             int mrNumLen = 12;
             int episodeNumLen = 3;
@@ -175,7 +175,7 @@ namespace MelraFen
             }
             strErrMsg = "";
             exportString = patientAcct + patientMRNum + effectiveDate + RFA + episodeNum + episodeStartDate + episodeEndDate + hippsCode + hippsVersion + inactivatedFlag + grouperClaimKey + submitterID + employeeID + validated + setType + setVersion + foreignID + assessmentRec + Completed;
-            if (exportString.Length != num)
+            if (exportString.Length != exportStringLen)
             {
                 strErrMsg = "ExportString did not build properly.";
             }
@@ -198,13 +198,6 @@ namespace MelraFen
             {
                 strErrMsg = "An error occured while processing a 485" + ex;
                 return false;
-            }
-            finally
-            {
-                if (newExportable is Exportable)
-                {
-                    newExportable = null;
-                }
             }
         }
 

@@ -48,7 +48,7 @@ namespace MelraFen
         {
             Utilities util = new Utilities();
             ChargeMaster chgMaster = new ChargeMaster(zenvoriaSystem);
-            HasPatient setPat = new HasPatient(zenvoriaSystem);
+            HasPatient hasPatient = new HasPatient(zenvoriaSystem);
 
             string[] authRecord = new string[iFieldCount];
             foreach (object record in exportData)
@@ -70,7 +70,7 @@ namespace MelraFen
                         errMsg = "Modality/Care-Type was not found on file." + authRecord[13] + " is invalid";
                     }
                 }
-                if (!setPat.validAdmitId(authRecord[0], authRecord[1]))
+                if (!hasPatient.validAdmitId(authRecord[0], authRecord[1]))
                 {
                     errMsg = "Patient " + authRecord[0] + " or MR# " + authRecord[1] + " is invalid";
                 }

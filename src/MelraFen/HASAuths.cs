@@ -24,7 +24,7 @@ namespace MelraFen
 			string blankField = "";
 			string blankField2 = "";
 			string blankField3 = "";
-			ArrayList arrayList = new ArrayList();
+			ArrayList detailLines = new ArrayList();
 			strPatientAccount = getTextForTag(doc, "PATIENT_CODE").ToUpper();
 			strPatientMR = getTextForTag(doc, "PATIENT_MR_NUM").ToUpper();
 			string insuranceCode = getTextForTag(doc, "INSURANCE_CODE").ToUpper();
@@ -56,21 +56,21 @@ namespace MelraFen
 					string period = getTextForTag(detailDoc, "PERIOD", 0);
 					period = period.Substring(0, Math.Min(1, period.Length)).ToUpper();
 					string duration = getTextForTag(detailDoc, "DURATION", 0);
-					arrayList.Add("|" + detailAction + "|" + discipline + "|" + billingCode + "|" + authorized + "|" + basis + "|" + period + "|" + duration + "|" + detailId);
+					detailLines.Add("|" + detailAction + "|" + discipline + "|" + billingCode + "|" + authorized + "|" + basis + "|" + period + "|" + duration + "|" + detailId);
 				}
-				if (arrayList.Count == 0)
+				if (detailLines.Count == 0)
 				{
 					AuthData.exportData.Add(header + "|||||||||");
 				}
 				else
 				{
-					foreach (string detailLine in arrayList)
+					foreach (string detailLine in detailLines)
 					{
 						AuthData.exportData.Add(header + detailLine);
 					}
 				}
 				header = "";
-				arrayList.Clear();
+				detailLines.Clear();
 				strHASCodeName = hasPatient.getName(strPatientAccount);
 			}
 		}

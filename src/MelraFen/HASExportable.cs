@@ -68,12 +68,12 @@ namespace MelraFen
         }
 
         /// <summary>
-        /// format is a Utility.dateFormat value; a missing or unreadable date gives DateTime.MinValue.
+        /// A missing or unreadable date gives DateTime.MinValue.
         /// </summary>
-        public DateTime getDateForTag(XmlNode node, string tag, int format, int index = 0)
+        public DateTime getDateForTag(XmlNode node, string tag, Utility.dateFormat format, int index = 0)
         {
             string text = getTextForTag(node, tag, index);
-            return string.IsNullOrEmpty(text) ? DateTime.MinValue : Utility.convertDate(text, format);
+            return string.IsNullOrEmpty(text) ? DateTime.MinValue : Utility.convertDate(text, (int)format);
         }
 
         /// <summary>

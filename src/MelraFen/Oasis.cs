@@ -13,22 +13,21 @@ namespace MelraFen
         HASAssessment assessment;
         string assessmentType;
         double setVersion;
-        int foreignID;
-        DateTime assessDate;
+        int certForeignID;
+        DateTime certAssessDate;
         DateTime m0090;
 
         //  HasDate objects
         private HasDate hDate = new HasDate();
 
-        public Oasis(HASAssessment a)
+        public Oasis(HASAssessment assessment)
         {
-            this.assessment = a;
+            this.assessment = assessment;
         }
         public string lastErrorMsg { get; private set; }
         public bool verify()
         {
             DateTime assessDate = new DateTime();
-            string errorMessage = string.Empty;
 
             // these are used to return results
             DateTime certStartDate;
@@ -173,7 +172,6 @@ namespace MelraFen
 
             int certId = 0;
             string hipps = string.Empty;
-            string hippsVersion = string.Empty;
             DateTime cmInitialBillingDate = new DateTime();
 
             // verify Agency Codes
@@ -232,9 +230,9 @@ namespace MelraFen
                         bool foundAssess = getAssessmentByCert(assessment.patientAcct, assessment.patientMRNum);
                         if (foundAssess == false)
                             noHippsNeeded = false;  // may not be necessary... 
-                        if (foundAssess == true && Convert.ToInt32(assessment.foreignID) == foreignID)
+                        if (foundAssess == true && Convert.ToInt32(assessment.foreignID) == certForeignID)
                             noHippsNeeded = false;
-                        if (foundAssess == true && assessDate < this.assessDate)
+                        if (foundAssess == true && assessDate < certAssessDate)
                             noHippsNeeded = true;
                     }
                 }
@@ -269,8 +267,6 @@ namespace MelraFen
                         case 04:
                             if (assessDate < dateHipps) // rules does not apply after this date
                             {
-                                string valueTaxonomyCode = string.Empty;
-
                                 if (assessment.zenvoriaSystem.getSystemValue("sClinicalHIPPSReq") == "N" && transactionType.StartsWith("0"))
                                     return true;    // we don't care this is a void or delete - let it thru
                                 if (transactionType == "10" || transactionType == "11" || transactionType == "01")
@@ -370,8 +366,8 @@ namespace MelraFen
                 foundAssess = true;
                 while (rdr.Read())
                 {
-                    foreignID = (rdr["Foreign_ID"] as int? ?? default(int));
-                    assessDate = (rdr["Assess_Date"] as DateTime? ?? default(DateTime));
+                    certForeignID = (rdr["Foreign_ID"] as int? ?? default(int));
+                    certAssessDate = (rdr["Assess_Date"] as DateTime? ?? default(DateTime));
                 }
             }
             Utility.CleanupDataAccess(rdr, command);

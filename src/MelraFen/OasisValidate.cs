@@ -15,7 +15,7 @@ namespace MelraFen
 
             try
             {
-                Int32 port = Convert.ToInt32(20103);
+                Int32 port = 20103;
                 String ip = "127.0.0.1";
                 XmlDocument xmlReq = new XmlDocument();
 
@@ -36,7 +36,6 @@ namespace MelraFen
                 xmlReq.AppendChild(root);
                 client = new TcpClient(ip, port);
                 NetworkStream nwStream = client.GetStream();
-                string test = string.Format("{0:0000}{1}", xmlReq.InnerXml.Length, xmlReq.InnerXml);
                 byte[] request = System.Text.Encoding.ASCII.GetBytes(string.Format("{0:0000}{1}", xmlReq.InnerXml.Length, xmlReq.InnerXml));
                 nwStream.Write(request, 0, request.Length);
 
