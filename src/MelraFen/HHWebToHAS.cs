@@ -29,7 +29,7 @@ namespace MelraFen
         private string token;
         private string cloudServer;
         private string sClinicalXML;
-        private string temp;
+        private string loginResponse;
 
         private string[] recordTypes;
         private int pollInterval;       // What cycle HASWEB listener looks for data from cloud.
@@ -81,11 +81,11 @@ namespace MelraFen
                 username = zenvoriaSystem.getSystemValue("sClinicalUserId");
                 password = zenvoriaSystem.getSystemValue("sClinicalPW");
                 pollInterval = Convert.ToInt32(zenvoriaSystem.getSystemValue("sClinicalRePoll"));
-                pollInterval = pollInterval * 1000;
+                pollInterval = pollInterval * MelraFen.SECOND;
                 reloginInterval = Convert.ToInt32(zenvoriaSystem.getSystemValue("sClinicalReLogin"));
                 cloudServer = zenvoriaSystem.getSystemValue("sCloudServer");
                 sClinicalXML = zenvoriaSystem.getSystemValue("sClinicalXML");
-                reloginInterval = reloginInterval * 60 * 1000;
+                reloginInterval = reloginInterval * MelraFen.MINUTE;
             }
 
             catch (Exception e)
@@ -131,15 +131,15 @@ namespace MelraFen
             {
                 byte[] response = client.UploadValues(url, "POST", post);
                 string responseInString = Encoding.UTF8.GetString(response);
-                temp = responseInString;
+                loginResponse = responseInString;
                 client.Dispose();
                 doc.LoadXml(responseInString);
                 if (doc.SelectSingleNode("hhsos/token") == null)
                 { //login failed, so, get error and return false
                     error = doc.GetElementsByTagName("error").Item(0).InnerText; //retrieve error message
-                    String add = "DB: '" + zenvoriaSystem.dbName + "' Login failed for userId: '" + username +
+                    String loginFailure = "DB: '" + zenvoriaSystem.dbName + "' Login failed for userId: '" + username +
                     "' SiteName: '" + zenvoriaSystem.siteName + "' Error: '" + error + "' ";
-                    EventLogging.writeEventLog(add + "root is null login  Auth Ticket: " + temp + " " + zenvoriaSystem.siteName, 'E');
+                    EventLogging.writeEventLog(loginFailure + "root is null login  Auth Ticket: " + loginResponse + " " + zenvoriaSystem.siteName, 'E');
                     token = "";
                 }
                 else
@@ -152,7 +152,7 @@ namespace MelraFen
             {
                 doc.RemoveAll();
                 EventLogging.writeEventLog("Login failed for userId: '" + username +
-                    "' SiteName: '" + zenvoriaSystem.siteName + "' Exception: '" + e.Message + "'" + " login " +temp, 'E');
+                    "' SiteName: '" + zenvoriaSystem.siteName + "' Exception: '" + e.Message + "'" + " login " +loginResponse, 'E');
                 token = "";
             }
 
@@ -189,7 +189,7 @@ namespace MelraFen
                 }
                 if (threadClass.bShouldRun)
                 {
-                    EventLogging.writeEventLog(String.Format("DB: '{0}' Login failed user: '{1}' Sleeping for '{2}'", zenvoriaSystem.dbName, username, reloginInterval / 60000), 'W');
+                    EventLogging.writeEventLog(String.Format("DB: '{0}' Login failed user: '{1}' Sleeping for '{2}'", zenvoriaSystem.dbName, username, reloginInterval / MelraFen.MINUTE), 'W');
                     using (ManualResetEvent mre = new ManualResetEvent(false))
                     {
                         mre.WaitOne(reloginInterval);
@@ -282,13 +282,13 @@ namespace MelraFen
 
             // We run two checks: one that checks to ensure we are using a valid token, and two passed in the xml from the www to see if it failed
             XmlNodeList nodes = doc.GetElementsByTagName("ERROR");
-            string m;
+            string errorText;
             for (int i = 0; i < nodes.Count; i++)
             {
-                m = Utility.StripHighAscii(nodes[i].InnerText.Trim()).Trim();
-                if (m == "Invalid Token")       // If the xml sent back "Invalid Token" from the www/midtier, then update the var to reauthenticate
+                errorText = Utility.StripHighAscii(nodes[i].InnerText.Trim()).Trim();
+                if (errorText == "Invalid Token")       // If the xml sent back "Invalid Token" from the www/midtier, then update the var to reauthenticate
                     Authenticated = false;              // Updates var to signal that we must re login.
-                EventLogging.writeEventLog("loadData 2 DB: '" + zenvoriaSystem.dbName + "' getData Msg: '" + m + "' ", 'E');
+                EventLogging.writeEventLog("loadData 2 DB: '" + zenvoriaSystem.dbName + "' getData Msg: '" + errorText + "' ", 'E');
             }
 
             foreach (string recordType in CONFIG.RECORDTYPES)
@@ -305,17 +305,16 @@ namespace MelraFen
 
                     if (exportables.Count > 0)
                     {
-                        Utilities errorlog = new Utilities();
-                        foreach (XmlNode item2 in exportables) //for each sub element in <USERS> </USERS>, ie <USER  </USER> <USER </USERS> </USER> etc
+                        foreach (XmlNode record in exportables) //for each sub element in <USERS> </USERS>, ie <USER  </USER> <USER </USERS> </USER> etc
                         {
-							if (Utility.IsValidXml(item2.OuterXml))
+							if (Utility.IsValidXml(record.OuterXml))
                             {
                                 string uuid = String.Empty;
                                 try
                                 {
-                                    if (item2.Attributes["uuid"] != null)
+                                    if (record.Attributes["uuid"] != null)
                                     {
-                                        uuid = item2.Attributes["uuid"].InnerText;
+                                        uuid = record.Attributes["uuid"].InnerText;
                                     }
                                 }
                                 catch (Exception e)
@@ -328,7 +327,7 @@ namespace MelraFen
                                 Exportable resource = CONFIG.getNewExportable(recordType);
                                 try
                                 {
-                                    if (process(resource, item2.OuterXml, recordType))
+                                    if (process(resource, record.OuterXml, recordType))
                                         processedXML.Add(recordType + "|" + uuid + "|true||");
                                     else
                                         processedXML.Add(recordType + "|" + uuid + "|false|" + resource.errorMessage);
@@ -387,11 +386,6 @@ namespace MelraFen
                 EventLogging.writeEventLog(exportObject.errorMessage, 'E');
                 return false;   // "Process Method Exception"
             }
-            finally
-            {
-                if (exportObject != null)
-                    exportObject = null;
-            }
 
             return true;
         }
@@ -406,7 +400,7 @@ namespace MelraFen
             try
             { 
                 int processed = 0;
-                string m = String.Empty;
+                string errorText = String.Empty;
             
                 XmlDocument doc = new XmlDocument();
                 XmlElement xmlHHSOS = doc.CreateElement("HHSOS");   // Root element
@@ -468,24 +462,24 @@ namespace MelraFen
                 nvc.Add("acknowledgementInfo", doc.OuterXml);
 
                 doc.LoadXml(makeRequest(this.baseUrl + "/acknowledge/", true, nvc));
-                XmlNodeList es = doc.GetElementsByTagName("ERROR");
-                if (es.Count > 0)
-                    m = Utility.StripHighAscii(es[0].InnerText.Trim()).Trim();
+                XmlNodeList errors = doc.GetElementsByTagName("ERROR");
+                if (errors.Count > 0)
+                    errorText = Utility.StripHighAscii(errors[0].InnerText.Trim()).Trim();
 
-                while (!string.IsNullOrEmpty(m))
+                while (!string.IsNullOrEmpty(errorText))
                 {
                     token = "";
-                    EventLogging.writeEventLog("DB: '" + zenvoriaSystem.dbName + "' Acknowledgement failed: '" + m + "' ", 'E');
-                    EventLogging.writeEventLog(String.Format("DB: '{0}' Login failed.Sleeping for: '{1}' minutes ", zenvoriaSystem.dbName, reloginInterval / 60000), 'E');
+                    EventLogging.writeEventLog("DB: '" + zenvoriaSystem.dbName + "' Acknowledgement failed: '" + errorText + "' ", 'E');
+                    EventLogging.writeEventLog(String.Format("DB: '{0}' Login failed.Sleeping for: '{1}' minutes ", zenvoriaSystem.dbName, reloginInterval / MelraFen.MINUTE), 'E');
                     if (login(this.username, this.password, this.zenvoriaSystem.siteName))
                         EventLogging.writeEventLog(String.Format("DB: '{0}' User: '{1}' Authenticated: '{2}'", zenvoriaSystem.dbName, username, true), 'E');
 
                     doc.LoadXml(makeRequest(this.baseUrl + "/acknowledge/", true, nvc));
-                    es = xmlHHSOS.GetElementsByTagName("ERROR");
-                    if (es.Count > 0)
-                    { m = Utility.StripHighAscii(es[0].InnerText.Trim()).Trim(); }
+                    errors = xmlHHSOS.GetElementsByTagName("ERROR");
+                    if (errors.Count > 0)
+                    { errorText = Utility.StripHighAscii(errors[0].InnerText.Trim()).Trim(); }
                     else
-                        m = String.Empty;
+                        errorText = String.Empty;
                 }
             }
             catch (Exception e)
@@ -500,13 +494,13 @@ namespace MelraFen
         //Writes an element for acknowledging back, called during the acknowledge method
         private void addElement(string tagName, XmlDocument doc, string processRecord, ref XmlElement records)
         {
-            string[] temp = processRecord.Split('|');
+            string[] fields = processRecord.Split('|');
             XmlElement tag = doc.CreateElement(tagName);
-            tag.SetAttribute("uuid", temp[1]);
-            tag.SetAttribute("success", temp[2]);
-            if (temp[2] == "false")
+            tag.SetAttribute("uuid", fields[1]);
+            tag.SetAttribute("success", fields[2]);
+            if (fields[2] == "false")
             {
-                tag.SetAttribute("message", temp[3]);
+                tag.SetAttribute("message", fields[3]);
             }
             records.AppendChild(tag);
         }

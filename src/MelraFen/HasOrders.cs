@@ -14,9 +14,9 @@ namespace MelraFen
         public int iEntityId = 0;
 
         // Constructor:
-        public HasOrders(Orders a)
+        public HasOrders(Orders orders)
         {
-            ordersTracking = a;
+            ordersTracking = orders;
         }
 
         public HasOrders(Common.ZENVORIASystem zenvoriaSys)
@@ -29,7 +29,7 @@ namespace MelraFen
         {
             try
             {
-                bool bFlag = false;
+                bool bCODocAttached = false;
                 Int32 PatOrderID = 0;
                 Int32 iPatCertId = 0;
                 Int32 DocType = 0;
@@ -113,14 +113,14 @@ namespace MelraFen
                         while (rdr.Read())
                         {
                             PatOrderID = rdr["Pat_Order_ID"] as int? ?? 0;
-                            var attachedddddddd = rdr["CODocAttached"] as int? ?? 0;
-                            if (attachedddddddd == 0)
+                            var iCODocAttached = rdr["CODocAttached"] as int? ?? 0;
+                            if (iCODocAttached == 0)
                             {
-                                bFlag = false;
+                                bCODocAttached = false;
                             }
                             else
                             {
-                                bFlag = true;
+                                bCODocAttached = true;
                             }
                         }
                     }
@@ -165,7 +165,7 @@ namespace MelraFen
                         {
                             if (dFinalBillDate.Year > 1 || dFinalBillDate_P2.Year > 1)
                             {
-                                if (bFlag == false)
+                                if (bCODocAttached == false)
                                 {
                                     ordersTracking.strMessage = "Dx Update failed. Final Claim has already been billed";
                                     return false;
@@ -173,7 +173,7 @@ namespace MelraFen
                             }
                         }
 
-                        if (POC485DocType == DocTypeToCheck && dFinalBillDate.Year == 1 && dFinalBillDate_P2.Year > 1 && bFlag == false)
+                        if (POC485DocType == DocTypeToCheck && dFinalBillDate.Year == 1 && dFinalBillDate_P2.Year > 1 && bCODocAttached == false)
                         {
                             ordersTracking.strMessage = "Dx Update failed. Final Claim has already been billed";
                             return false;
@@ -336,10 +336,10 @@ namespace MelraFen
 
             Cert485 hasCert485 = new Cert485(ordersTracking.zenvoriaSystem);
 
-            dCertStart = Common.Utility.convertDate(ordersTracking.strCertStart, 0);
-            dCertEnd = Common.Utility.convertDate(ordersTracking.strCertEnd, 0);
-            HasEntity hasEntityx = new HasEntity { zenvoriaSystem = ordersTracking.zenvoriaSystem };
-            iDoctorEntityId = hasEntityx.getEntityId("Doctor", ordersTracking.strDoctorId);
+            dCertStart = Common.Utility.convertDate(ordersTracking.strCertStart, (int)Common.Utility.dateFormat.MMDDYYYY);
+            dCertEnd = Common.Utility.convertDate(ordersTracking.strCertEnd, (int)Common.Utility.dateFormat.MMDDYYYY);
+            HasEntity hasEntity = new HasEntity { zenvoriaSystem = ordersTracking.zenvoriaSystem };
+            iDoctorEntityId = hasEntity.getEntityId("Doctor", ordersTracking.strDoctorId);
 
             strPateSigned = "N";
             strPhysicianSigned = "N";

@@ -79,11 +79,11 @@ namespace MelraFen
 
                     EventLogging.writeEventLog("Starting agency: '" + system.dbName + "'", 'I');
 
-                    string info1 = "Starting Agency DB: '" + system.sqlDbConnection.Database +
+                    string agencyInfo = "Starting Agency DB: '" + system.sqlDbConnection.Database +
                                    "' DB Name: '" + system.sqlDbConnection.Database +
                                    "' DB Source: '" + system.sqlDbConnection.DataSource + "'";
                     Utility.writeLog(serviceLogPath, sLogFileName
-                        , info1, true);
+                        , agencyInfo, true);
 
                     //create our poller instance
                     connect[iAgencyCount] = new Connector
@@ -270,10 +270,9 @@ namespace MelraFen
             }
             catch (Exception ex)
             {
-                var svcObj = new MelraFen();
-                string event4 = string.Format("HasLogMaintenance - Database: {0} Error: {1}", dbLoc, ex.Message);
-                Common.EventLogging.writeEventLog(event4, 'E', "");
-                Utility.writeLog(serviceLogPath, "MelraFen.log", event4, true);
+                string errorMsg = string.Format("HasLogMaintenance - Database: {0} Error: {1}", dbLoc, ex.Message);
+                Common.EventLogging.writeEventLog(errorMsg, 'E', "");
+                Utility.writeLog(serviceLogPath, "MelraFen.log", errorMsg, true);
             }
             finally
             {
