@@ -191,13 +191,13 @@ namespace System.Data.SqlClient
                 connection.UseDatabase(use.Database);
                 return;
             }
-            var condition = statement as IfStatement;
-            if (condition != null)
+            var ifStatement = statement as IfStatement;
+            if (ifStatement != null)
             {
                 var translator = Translator();
-                string sql = "SELECT CASE WHEN " + translator.TranslateExpression(condition.Condition) + " THEN 1 ELSE 0 END";
+                string sql = "SELECT CASE WHEN " + translator.TranslateExpression(ifStatement.Condition) + " THEN 1 ELSE 0 END";
                 object value = Scalar(sql, translator.Bindings);
-                Statement chosen = Convert.ToInt64(value, CultureInfo.InvariantCulture) == 1 ? condition.Then : condition.Else;
+                Statement chosen = Convert.ToInt64(value, CultureInfo.InvariantCulture) == 1 ? ifStatement.Then : ifStatement.Else;
                 if (chosen != null)
                 {
                     Execute(chosen);
